@@ -175,6 +175,10 @@ namespace selvanix
 
         private FlagKind errorHandler;
 
+        public InvocationRequest()
+        {
+        }
+
         public InvocationRequest(int invocationId, int[] arguments, CommandKind callback, FlagKind errorHandler)
         {
             this.SetInvocationId(invocationId);
@@ -414,6 +418,12 @@ namespace selvanix
         private ChannelSelector currentChannel;
 
         private Element currentElement;
+
+        public EmberEncoder()
+        {
+            this.frameState = new FrameState();
+            this.frameHeader = new byte[] { 0, 14, 0, 1, (byte)((tagMode == 0 ? 0x80 : 0) | 64), 1, 2, 10, 2 };
+        }
 
         public static byte[] GetEmptyFrame()
         {

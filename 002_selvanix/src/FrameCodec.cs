@@ -10,6 +10,19 @@ namespace selvanix
     {
         private static readonly ushort[] CrcTable;
 
+        static FrameCodec()
+        {
+            // CRC-16/CCITT, bit-reflected: polynomial 0x8408.
+            CrcTable = new ushort[256];
+            for (int i = 0; i < 256; i++)
+            {
+                ushort crc = (ushort) i;
+                for (int bit = 0; bit < 8; bit++)
+                    crc = (ushort) (((crc & 1) != 0) ? ((crc >> 1) ^ 0x8408) : (crc >> 1));
+                CrcTable[i] = crc;
+            }
+        }
+
         private static ushort ComputeCrc(byte[] data)
         {
             // CRC-16 starts at 0xFFFF and skips 254 bytes, and the result is inverted. On send,

@@ -1,6 +1,5 @@
 using Crestron.SimplSharp;
 using Crestron.SimplSharp.Cryptography;
-using Crestron.SimplSharp.CrestronIO;
 using System;
 using System.Text;
 using System.Text.RegularExpressions;

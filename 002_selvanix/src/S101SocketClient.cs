@@ -219,7 +219,7 @@ namespace selvanix
         private void SendRequest(RootCollection root)
         {
             EmberEncoder encoder = new EmberEncoder();
-            byte[] data = encoder.EncodeRequest(root);
+            byte[] data = encoder.EncodeRoot(root);
             this.Send(data);
         }
 
@@ -287,7 +287,7 @@ namespace selvanix
             ((Element)request).GetValueNode().SetOidValue(path);
             root.Root.SetParameter(request);
             EmberEncoder encoder = new EmberEncoder();
-            byte[] data = encoder.EncodeInvocation(root);
+            byte[] data = encoder.EncodeRootParameter(root);
             this.Send(data);
         }
 

@@ -1,0 +1,128 @@
+namespace selvanix
+{
+    /// <summary>
+    /// BER universal tag numbers; the application types carry the 0x8000 flag that BerCodec tests
+    /// and strips before the tag number is written.
+    /// </summary>
+    internal enum EmberElementType
+    {
+        EndOfContent = 0,
+        Boolean = 1,
+        Integer = 2,
+        BitString = 3,
+        OctetString = 4,
+        Null = 5,
+        ObjectIdentifier = 6,
+        ObjectDescriptor = 7,
+        External = 8,
+        Real = 9,
+        Enumerated = 10,
+        EmbeddedPdv = 11,
+        UTF8String = 12,
+        Utf8String = 12,
+        RelativeOid = 13,
+        Time = 14,
+        Reserved = 15,
+        Sequence = 16,
+        Set = 17,
+
+        Command = 0x8000 | 2,
+        ElementCollection = 0x8000 | 4,
+        QualifiedParameter = 0x8000 | 9,
+        QualifiedNode = 0x8000 | 10,
+        RootElementCollection = 0x8000 | 11,
+        Connection = 0x8000 | 16,
+        QualifiedMatrix = 0x8000 | 17
+    }
+
+    /// <summary>
+    /// Glow application tag numbers, plus the kinds that only this library uses.
+    /// </summary>
+    internal enum EmberElementKind
+    {
+        Root = 0,
+        Parameter = 1,
+        Command = 2,
+        Node = 3,
+        ElementCollection = 4,
+        StreamEntry = 5,
+        StreamCollection = 6,
+        StringIntegerPair = 7,
+        StringIntegerCollection = 8,
+        QualifiedParameter = 9,
+        QualifiedNode = 10,
+        RootElementCollection = 11,
+        StreamDescription = 12,
+        Matrix = 13,
+        Target = 14,
+        Source = 15,
+        Connection = 16,
+        QualifiedMatrix = 17,
+        Label = 18,
+        Function = 19,
+        QualifiedFunction = 20,
+        TupleItemDescription = 21,
+        Invocation = 22,
+        InvocationResult = 23,
+        Template = 24,
+        QualifiedTemplate = 25,
+        Reference = 0x100
+    }
+
+    /// <summary>
+    /// BER tag class bits of an identifier octet: context-specific 0x80, application 0x40.
+    /// </summary>
+    internal enum EmberFilterField
+    {
+        Primitive = 0,
+        Constructed = 0x40,
+        Application = 0x40,
+        Context = 0x80,
+        ContextSpecific = 0x80,
+        cnt = 0x80
+    }
+
+    /// <summary>
+    /// Operation of a matrix connection.
+    /// </summary>
+    internal enum CommandKind
+    {
+        Connect = 1,
+        Disconnect = 2
+    }
+
+    /// <summary>
+    /// Disposition of a matrix connection.
+    /// </summary>
+    internal enum FlagKind
+    {
+        None = 0
+    }
+
+    internal sealed partial class FrameState
+    {
+        public enum ReaderState
+        {
+            Tag,
+            Length,
+            Value,
+            EndOfContents
+        }
+    }
+
+    internal sealed partial class InvocationElement
+    {
+        public enum CommandType
+        {
+            GetDirectory = 32
+        }
+    }
+
+    internal sealed class Qualifier
+    {
+    }
+
+    internal sealed class EmberNodeHandle
+    {
+    }
+}
