@@ -40,8 +40,9 @@ namespace selvanix
         public static int ReadBigEndianInt(byte[] data)
         {
             // The input array is reversed in place on little-endian hosts, so callers see their
-            // buffer changed. Inputs longer than 4 bytes make Array.Copy throw.
-            byte[] result = new byte[4];
+            // buffer changed. Inputs longer than 4 bytes make Array.Copy throw. A negative value
+            // (top bit of the first octet set) is sign-extended.
+            byte[] result = (data.Length > 0 && (data[0] & 128) != 0) ? new byte[] { 255, 255, 255, 255 } : new byte[4];
             if (System.BitConverter.IsLittleEndian)
             {
                 // Reverse order so that the least significant byte comes first.
@@ -508,6 +509,32 @@ namespace selvanix
         }
 
         /// <summary>
+        /// Decodes a BER encoded binary REAL, base 2, as Ember+ encodes it: a first octet with the
+        /// sign and the exponent's length, the exponent of the mantissa's leading bit, then the
+        /// mantissa up to the end of the contents. No contents is 0.
+        /// </summary>
+        public static double DecodeReal(byte[] data)
+        {
+            if (data.Length == 0)
+                return 0;
+            int exponentStart = ((data[0] & 3) == 3) ? 2 : 1;
+            int exponentLength = ((data[0] & 3) == 3) ? data[1] : (data[0] & 3) + 1;
+            int exponent = BerCodec.ReadBigEndianInt(data.Skip(exponentStart).Take(exponentLength).ToArray());
+            double mantissa = 0;
+            for (int i = exponentStart + exponentLength; i < data.Length; i++)
+            {
+                mantissa = mantissa * 256 + data[i];
+            }
+            // The leading bit of the mantissa stands for 1, the ones after it for the fraction.
+            while (mantissa >= 2)
+            {
+                mantissa /= 2;
+            }
+            double value = mantissa * Math.Pow(2, exponent);
+            return ((data[0] & 64) != 0) ? -value : value;
+        }
+
+        /// <summary>
         /// Tag state. A zero octet at the start is end-of-contents and stops the reader. The first
         /// tag seen is stored as the outer reader tag; the next is the inner type, which either
         /// opens a container in the encoder or is applied directly.
@@ -592,7 +619,7 @@ namespace selvanix
         /// Length state. The first octet fixes how many octets follow, at most 5 in total. The
         /// collected length goes to Kind for the outer tag and to Index for the inner one.
         /// </summary>
-        private static bool DecodeLengthByte(byte value, ref FrameState state)
+        private static bool DecodeLengthByte(byte value, ref FrameState state, EmberEncoder encoder)
         {
             if (state.GetDepth() == 0)
             {
@@ -614,6 +641,8 @@ namespace selvanix
                 }
             }
 
+            if (state.GetDepth() > 1)
+                BerCodec.lengthOctets[state.GetPosition()] = value;
             state.SetPosition(state.GetPosition() + 1);
             bool result;
             if (state.GetPosition() == state.GetDepth())
@@ -624,7 +653,7 @@ namespace selvanix
                     {
                         for (int i = 1; i <= state.GetDepth() - 1; i++)
                         {
-                            state.SetKind(state.GetKind() << 8 | BerCodec.DecodeLengthOctet(BerCodec.lengthOctets[i]));
+                            state.SetKind(state.GetKind() << 8 | BerCodec.lengthOctets[i]);
                         }
                     }
                     else
@@ -639,15 +668,22 @@ namespace selvanix
                     {
                         for (int j = 1; j <= state.GetDepth() - 1; j++)
                         {
-                            state.SetIndex(state.GetIndex() << 8 | BerCodec.DecodeLengthOctet(BerCodec.lengthOctets[j]));
+                            state.SetIndex(state.GetIndex() << 8 | BerCodec.lengthOctets[j]);
                         }
                     }
                     else
                     {
                         state.SetIndex(BerCodec.DecodeLengthOctet(value));
                     }
-                    // A zero-length inner value is reported as done at once, with no Value state.
+                    // A zero-length inner value is reported as done at once, with no Value state:
+                    // a primitive one is applied empty.
                     bool flag = state.GetIndex() == 0;
+                    if (flag && !state.IsComplete())
+                    {
+                        state.SetBuffer(new byte[0]);
+                        encoder.ApplyValue(state.GetMode(), false);
+                        state.SetComplete(true);
+                    }
                     if (state.IsComplete())
                     {
                         state.Reset(FrameState.ReaderState.Tag);
@@ -763,7 +799,7 @@ namespace selvanix
                 BerCodec.DecodeTagByte(value, ref state, encoder);
                 break;
             case FrameState.ReaderState.Length:
-                BerCodec.DecodeLengthByte(value, ref state);
+                BerCodec.DecodeLengthByte(value, ref state, encoder);
                 break;
             case FrameState.ReaderState.Value:
                 BerCodec.DecodeValueByte(value, ref state, ref encoder);
@@ -798,6 +834,44 @@ namespace selvanix
             list.AddRange(BerCodec.EncodeTagNumber(EmberElementType.Boolean, false));
             list.AddRange(BerCodec.EncodeLength(1));
             list.Add((byte)(value ? 255 : 0));
+            return list.ToArray();
+        }
+
+        /// <summary>
+        /// A binary REAL, base 2, as Ember+ encodes it: the exponent of the leading mantissa bit,
+        /// then the mantissa with its trailing zero bits dropped. 0.5 is 0x80 0xFF 0x01, -40 is
+        /// 0xC0 0x05 0x05, and 0 has no contents.
+        /// </summary>
+        public static byte[] EncodeReal(Header header, double value)
+        {
+            List<byte> contents = new List<byte>();
+            if (value != 0)
+            {
+                long bits = BitConverter.DoubleToInt64Bits(value);
+                int exponent = (int)((bits >> 52) & 2047) - 1023;
+                long mantissa = (bits & 4503599627370495L) | 4503599627370496L;
+                while ((mantissa & 1) == 0)
+                {
+                    mantissa >>= 1;
+                }
+                byte[] exponentOctets = BerCodec.EncodeIntFixed(exponent, BerCodec.CountLengthBytes(exponent));
+                contents.Add((byte)(128 | (value < 0 ? 64 : 0) | (exponentOctets.Length - 1)));
+                contents.AddRange(exponentOctets);
+                int octets = 1;
+                while ((mantissa >> (8 * octets)) != 0)
+                {
+                    octets++;
+                }
+                for (int i = octets - 1; i >= 0; i--)
+                {
+                    contents.Add((byte)(mantissa >> (8 * i)));
+                }
+            }
+            List<byte> list = new List<byte>();
+            list.AddRange(BerCodec.EncodeTagWithLength(header, contents.Count + 2));
+            list.AddRange(BerCodec.EncodeTagNumber(EmberElementType.Real, false));
+            list.AddRange(BerCodec.EncodeLength(contents.Count));
+            list.AddRange(contents);
             return list.ToArray();
         }
 

@@ -697,7 +697,7 @@ namespace selvanix
             }, EmberElementType.Set));
 
             // A value still typed EndOfContent encodes as an empty set. Types other than Boolean,
-            // Integer and UTF8String are also silently omitted.
+            // Integer, UTF8String and Real are also silently omitted.
             if (value.GetValueTypeOrDefault() != EmberElementType.EndOfContent)
             {
                 switch (value.GetValueTypeOrDefault())
@@ -712,6 +712,9 @@ namespace selvanix
                         break;
                     case EmberElementType.UTF8String:
                         result.AddRange(BerCodec.EncodeUtf8String(valueHeader, (value as StringValue).GetValueType()));
+                        break;
+                    case EmberElementType.Real:
+                        result.AddRange(BerCodec.EncodeReal(valueHeader, (value as RealValue).GetValueType()));
                         break;
                 }
             }
@@ -1046,6 +1049,11 @@ namespace selvanix
                     this.rootCollection.Root.Children.Add(new RouteResponse());
                     this.currentElement = this.rootCollection.Root.Children.Last() as RouteResponse;
                     break;
+                // Any other kind (a function, its tuple items, a label, ...) is an element this
+                // decoder does not read: its fields go to an empty element rather than the last one.
+                default:
+                    this.currentElement = new DefaultEmberBase();
+                    break;
             }
         }
     }
@@ -1203,6 +1211,10 @@ namespace selvanix
                     break;
                 case EmberElementType.RelativeOid:
                     value = new RelativeOidValue(BerCodec.DecodeRelativeOid(frame.GetBuffer()));
+                    break;
+                case EmberElementType.Real:
+                    value = new RealValue();
+                    (value as RealValue).SetRealValue((float)BerCodec.DecodeReal(frame.GetBuffer()));
                     break;
             }
 

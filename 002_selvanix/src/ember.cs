@@ -75,6 +75,10 @@ namespace selvanix
                 case EmberElementType.RelativeOid:
                     value = new RelativeOidValue(BerCodec.DecodeRelativeOid(state.GetBuffer()));
                     break;
+                case EmberElementType.Real:
+                    value = new RealValue();
+                    (value as RealValue).SetRealValue((float)BerCodec.DecodeReal(state.GetBuffer()));
+                    break;
             }
             if (value != null)
             {
