@@ -25,13 +25,12 @@ namespace selvanix
 
         private static ushort ComputeCrc(byte[] data)
         {
-            // CRC-16 starts at 0xFFFF and skips 254 bytes, and the result is inverted. On send,
+            // CRC-16 starts at 0xFFFF and covers every byte, and the result is inverted. On send,
             // the low byte is written before the high byte.
             ushort crc = 65535;
             for (int i = 0; i < data.Length; i++)
             {
-                if (((byte) data[i]) != 254)
-                    crc = (ushort) ((crc >> 8) ^ (CrcTable[((crc ^ data[i]) & 255)]));
+                crc = (ushort) ((crc >> 8) ^ (CrcTable[((crc ^ data[i]) & 255)]));
             }
             return (ushort) ~crc;
               
