@@ -399,6 +399,8 @@ namespace selvanix
     {
         private static int tagMode;
 
+        private static int invocationCount;
+
         private byte[] frameHeader;
 
         private static readonly byte[] emptyFrame;
@@ -502,14 +504,15 @@ namespace selvanix
                         encoded = this.EncodeCommand((child as InvocationElement).Invocation);
                         break;
                     case EmberElementKind.QualifiedNode:
+                    case EmberElementKind.QualifiedFunction:
                         encoded = this.EncodeRouteRequest(child as RouteRequest);
                         break;
                     case EmberElementKind.QualifiedParameter:
                         encoded = this.EncodeRouteResponse(child as RouteResponse);
                         break;
                     default:
-                        // Only Command, QualifiedNode and QualifiedParameter children can be
-                        // encoded. Any other kind aborts the whole encode.
+                        // Only Command, QualifiedNode, QualifiedFunction and QualifiedParameter
+                        // children can be encoded. Any other kind aborts the whole encode.
                         throw new NotImplementedException("Unahandled Glow Type");
                 }
 
@@ -540,7 +543,7 @@ namespace selvanix
             };
 
             List<byte> result = new List<byte>();
-            result.AddRange(BerCodec.EncodeIndefinite(header, EmberElementType.QualifiedNode));
+            result.AddRange(BerCodec.EncodeIndefinite(header, request.Kind == EmberElementKind.QualifiedFunction ? EmberElementType.QualifiedFunction : EmberElementType.QualifiedNode));
             result.AddRange(BerCodec.EncodeRelativeOid(header, ((Element)request).GetValueNode().GetValueType()));
             result.AddRange(BerCodec.EncodeIndefinite(new Header
             {
@@ -642,6 +645,15 @@ namespace selvanix
             List<byte> result = new List<byte>();
             result.AddRange(BerCodec.EncodeIndefinite(header, EmberElementType.Command));
             result.AddRange(number);
+            if (command == InvocationElement.CommandType.Invoke)
+            {
+                // The invocation, [2], carries a new id and an empty argument tuple, [1].
+                result.AddRange(BerCodec.EncodeIndefinite(new Header { Context = EmberFilterField.Context, Encoding = EmberElementType.Integer }, EmberElementType.Invocation));
+                result.AddRange(BerCodec.EncodeInteger(header, ++invocationCount));
+                result.AddRange(BerCodec.EncodeSequenceTag(new Header { Context = EmberFilterField.Context, Encoding = EmberElementType.Boolean }));
+                result.AddRange(BerCodec.GetEndMarker());
+                result.AddRange(BerCodec.GetEndMarker());
+            }
             result.AddRange(BerCodec.GetEndMarker());
             return result.ToArray();
         }
@@ -864,6 +876,7 @@ namespace selvanix
 
                         break;
                     case EmberElementKind.QualifiedNode:
+                    case EmberElementKind.QualifiedFunction:
                         if (this.frameState.IsComplete())
                         {
                             this.HandleRouteElement(this.currentElement.Kind, tag);
@@ -1031,10 +1044,11 @@ namespace selvanix
                     Console.WriteLine(message);
                     break;
                 case EmberElementKind.QualifiedNode:
+                case EmberElementKind.QualifiedFunction:
                     // The channel reader is reset so that values for the new element are not fed
-                    // to the previous one.
+                    // to the previous one. A function is read as a node of its own kind.
                     this.currentChannel = null;
-                    this.currentElement = new RouteRequest();
+                    this.currentElement = new RouteRequest { Kind = kind };
                     this.rootCollection.Root.Children.Add(this.currentElement);
                     break;
                 case EmberElementKind.QualifiedMatrix:

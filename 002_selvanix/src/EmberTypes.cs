@@ -32,7 +32,9 @@ namespace selvanix
         QualifiedNode = 0x8000 | 10,
         RootElementCollection = 0x8000 | 11,
         Connection = 0x8000 | 16,
-        QualifiedMatrix = 0x8000 | 17
+        QualifiedMatrix = 0x8000 | 17,
+        QualifiedFunction = 0x8000 | 20,
+        Invocation = 0x8000 | 22
     }
 
     /// <summary>
@@ -114,7 +116,8 @@ namespace selvanix
     {
         public enum CommandType
         {
-            GetDirectory = 32
+            GetDirectory = 32,
+            Invoke = 33
         }
     }
 

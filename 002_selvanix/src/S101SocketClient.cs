@@ -143,7 +143,7 @@ namespace selvanix
         /// Does nothing while connected. Otherwise it reconnects, reports the result and re-arms
         /// receive, even if the connect failed.
         /// </summary>
-        private void OnTimer(object state)
+        internal void OnTimer(object state)
         {
             var handler = this.ConnectionChanged;
             if (this.client.ClientStatus != SocketStatus.SOCKET_STATUS_CONNECTED)
@@ -203,15 +203,35 @@ namespace selvanix
         /// <summary>
         /// Get Information about Root Element
         /// </summary>
-        /// <param name="path">Path to element</param>
+        /// <param name="path">Path to element; an empty path is the root</param>
         public void SendGetDirectory(int[] path)
         {
+            this.SendCommand(path, EmberElementKind.QualifiedNode, InvocationElement.CommandType.GetDirectory);
+        }
+
+        /// <summary>
+        /// Invoke the function at path, with no arguments.
+        /// </summary>
+        public void SendInvoke(int[] path)
+        {
+            this.SendCommand(path, EmberElementKind.QualifiedFunction, InvocationElement.CommandType.Invoke);
+        }
+
+        private void SendCommand(int[] path, EmberElementKind kind, InvocationElement.CommandType command)
+        {
             RootCollection root = new RootCollection();
+            if (path.Length == 0)
+            {
+                root.Root.Children.Add(new InvocationElement(command));
+                this.SendRequest(root);
+                return;
+            }
             RouteRequest request = new RouteRequest();
+            request.Kind = kind;
             ((Element)request).GetValueNode().SetValueType(EmberElementType.RelativeOid);
             int[] oid = path;
             ((Element)request).GetValueNode().SetOidValue(oid);
-            request.Children.Add(new InvocationElement(InvocationElement.CommandType.GetDirectory));
+            request.Children.Add(new InvocationElement(command));
             root.Root.Children.Add(request);
             this.SendRequest(root);
         }
