@@ -1063,8 +1063,9 @@ namespace selvanix
                     this.rootCollection.Root.Children.Add(new RouteResponse());
                     this.currentElement = this.rootCollection.Root.Children.Last() as RouteResponse;
                     break;
-                // Any other kind (a function, its tuple items, a label, ...) is an element this
-                // decoder does not read: its fields go to an empty element rather than the last one.
+                // Any other kind (a function's tuple items, a label, an invocation result, ...) is
+                // an element this decoder does not read: its fields go to an empty element rather
+                // than the last one.
                 default:
                     this.currentElement = new DefaultEmberBase();
                     break;
