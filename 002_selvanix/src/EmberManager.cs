@@ -338,7 +338,8 @@ namespace selvanix
                     }
                 }
             }
-            foreach (HandlerRegistration registration in registrations)
+            // A copy, since Subscribe may add to the list from another thread meanwhile.
+            foreach (HandlerRegistration registration in registrations.ToArray())
             {
                 if ((value = message.FindNodeByPath(registration.Path)) != null)
                 {
