@@ -40,9 +40,8 @@ static class Program
             string[] words = line.TrimStart().Split(' ', parameters.Length + 1).Skip(1).ToArray();
             try
             {
-                object[] values = parameters.Select((parameter, i) => i >= words.Length ? "" : words[i])
-                    .Zip(parameters, (word, parameter) => parameter.ParameterType == typeof(SimplSharpString)
-                        ? new SimplSharpString(word) : Convert.ChangeType(word, parameter.ParameterType)).ToArray();
+                object[] values = parameters.Select((parameter, i) => parameter.ParameterType == typeof(SimplSharpString)
+                    ? new SimplSharpString(i < words.Length ? words[i] : "") : Convert.ChangeType(words[i], parameter.ParameterType)).ToArray();
                 method.Invoke(client, values);
             }
             catch (Exception e)
