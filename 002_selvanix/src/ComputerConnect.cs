@@ -1035,6 +1035,7 @@ namespace selvanix
                 case EmberElementKind.Target:
                 case EmberElementKind.Source:
                 case EmberElementKind.Connection:
+                case EmberElementKind.Label:
                     break;
                 // A new root collection discards the tree from earlier frames. Qualified tags that
                 // arrive before this tag will dereference a null rootCollection.
@@ -1063,7 +1064,7 @@ namespace selvanix
                     this.rootCollection.Root.Children.Add(new RouteResponse());
                     this.currentElement = this.rootCollection.Root.Children.Last() as RouteResponse;
                     break;
-                // Any other kind (a function's tuple items, a label, an invocation result, ...) is
+                // Any other kind (a function's tuple items, an invocation result, ...) is
                 // an element this decoder does not read: its fields go to an empty element rather
                 // than the last one.
                 default:

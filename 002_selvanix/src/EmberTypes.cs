@@ -43,14 +43,8 @@ namespace selvanix
     internal enum EmberElementKind
     {
         Root = 0,
-        Parameter = 1,
         Command = 2,
         Node = 3,
-        ElementCollection = 4,
-        StreamEntry = 5,
-        StreamCollection = 6,
-        StringIntegerPair = 7,
-        StringIntegerCollection = 8,
         QualifiedParameter = 9,
         QualifiedNode = 10,
         RootElementCollection = 11,
@@ -61,13 +55,7 @@ namespace selvanix
         Connection = 16,
         QualifiedMatrix = 17,
         Label = 18,
-        Function = 19,
         QualifiedFunction = 20,
-        TupleItemDescription = 21,
-        Invocation = 22,
-        InvocationResult = 23,
-        Template = 24,
-        QualifiedTemplate = 25,
         Reference = 0x100
     }
 

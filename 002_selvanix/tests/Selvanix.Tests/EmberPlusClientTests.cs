@@ -100,7 +100,7 @@ namespace Selvanix.Tests
         [Fact]
         public void GetDirectoryOfANodeWithAFunctionDeliversTheParameterAfterIt()
         {
-            Assert.Equal(3, Device.For("2.2").Do(c => { c.SetParameterPath("2.2"); c.GetDirectory("2"); }).Integer());
+            Assert.Equal(3, Device.For("1.6.2").Do(c => { c.SetParameterPath("1.6.2"); c.GetDirectory("1.6"); }).Integer());
         }
     }
 }

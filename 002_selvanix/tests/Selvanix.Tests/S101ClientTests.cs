@@ -43,10 +43,10 @@ namespace Selvanix.Tests
         }
 
         [Fact]
-        public void GetDirectoryRightAfterConstructionBringsTheTopNodes()
+        public void GetDirectoryRightAfterConstructionBringsTheTopNode()
         {
             client.GetDirectory();
-            var studio = Assert.IsType<GlowQualifiedNode>(Child(Reply(), 1));
+            var studio = Assert.IsType<GlowQualifiedNode>(Assert.Single(Reply().Root.Children));
             Assert.Equal("studio", studio.Name);
             Assert.Empty(studio.parentPath.Value);
         }
@@ -62,24 +62,30 @@ namespace Selvanix.Tests
             Assert.Equal(-20, Assert.IsType<DataInteger>(gain.contents.Value).Value);
             Assert.Equal("Studio A", Assert.IsType<DataString>(((GlowQualifiedParameter)Child(reply, 1, 2)).contents.Value).Value);
             Assert.False(Assert.IsType<DataBoolean>(((GlowQualifiedParameter)Child(reply, 1, 3)).contents.Value).Value);
+            Assert.Equal("level", Assert.IsType<GlowQualifiedParameter>(Child(reply, 1, 5)).Name);
+            var tools = Assert.IsType<GlowQualifiedNode>(Child(reply, 1, 6));
+            Assert.Equal("tools", tools.Name);
+            Assert.Equal(new[] { 1 }, tools.parentPath.Value);
         }
 
         [Fact]
         public void GetDirectoryOfANodeBringsItsFunction()
         {
-            client.GetDirectory(new[] { 2 });
-            var add = Assert.IsType<GlowQualifiedFunction>(Child(Reply(), 2, 1));
+            client.GetDirectory(new[] { 1, 6 });
+            var reply = Reply();
+            var add = Assert.IsType<GlowQualifiedFunction>(Child(reply, 1, 6, 1));
             Assert.Equal("add", add.Name);
-            Assert.Equal(new[] { 2 }, add.parentPath.Value);
+            Assert.Equal(new[] { 1, 6 }, add.parentPath.Value);
+            Assert.Equal("count", Assert.IsType<GlowQualifiedParameter>(Child(reply, 1, 6, 2)).Name);
         }
 
         [Fact]
         public void InvokeFunctionIsAnsweredAndTheLinkKeepsWorking()
         {
-            client.InvokeFunction(new[] { 2, 1 });
+            client.InvokeFunction(new[] { 1, 6, 1 });
             Assert.Null(Reply().Root);
-            client.GetDirectory(new[] { 2 });
-            Assert.IsType<GlowQualifiedParameter>(Child(Reply(), 2, 2));
+            client.GetDirectory(new[] { 1, 6 });
+            Assert.IsType<GlowQualifiedParameter>(Child(Reply(), 1, 6, 2));
         }
 
         [Fact]
