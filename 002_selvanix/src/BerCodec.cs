@@ -535,7 +535,8 @@ namespace selvanix
         }
 
         /// <summary>
-        /// Tag state. A zero octet at the start is end-of-contents and stops the reader. The first
+        /// Tag state. A zero octet at the start is end-of-contents: it and its zero length octet
+        /// are passed over, and the next tag starts a new element. The first
         /// tag seen is stored as the outer reader tag; the next is the inner type, which either
         /// opens a container in the encoder or is applied directly.
         /// </summary>
@@ -544,7 +545,7 @@ namespace selvanix
             bool result;
             if ((int)value == 0 && state.GetPosition() == 0)
             {
-                state.Reset(FrameState.ReaderState.EndOfContents);
+                state.Reset(FrameState.ReaderState.Length);
                 result = false;
                 return result;
             }

@@ -440,7 +440,10 @@ namespace selvanix
         public TypedValue FindNodeByPath(int[] path)
         {
             // Every root child is cast to Element to read its path. The first match whose value
-            // node is a MultiChannelSelector returns Slot3. Returns null when no child matches.
+            // node is a MultiChannelSelector returns Slot3. Returns null when no child matches,
+            // and for a frame without a root collection, such as a keep-alive.
+            if (this.rootCollection == null)
+                return null;
             foreach (ElementContainer container in this.rootCollection.Root.Children)
             {
                 if (!((Element)container).GetValueNode().GetValueType().SequenceEqual(path))
@@ -1213,17 +1216,14 @@ namespace selvanix
             switch (valueType)
             {
                 case EmberElementType.Boolean:
-                    // Only 0xFF counts as true, so any other byte, including 1, decodes as false.
-                    // An empty buffer throws.
-                    value = new BooleanValue(frame.GetBuffer()[0] == 255);
+                    // Any non-zero byte counts as true. An empty buffer throws.
+                    value = new BooleanValue(frame.GetBuffer()[0] != 0);
                     break;
                 case EmberElementType.Integer:
                     value = new IntegerValue(BerCodec.ReadBigEndianInt(frame.GetBuffer()));
                     break;
                 case EmberElementType.UTF8String:
-                    // Strings are decoded with the platform default encoding, not explicitly as
-                    // UTF-8.
-                    value = new StringValue(Encoding.Default.GetString(frame.GetBuffer(), 0, frame.GetBuffer().Length));
+                    value = new StringValue(Encoding.UTF8.GetString(frame.GetBuffer(), 0, frame.GetBuffer().Length));
                     break;
                 case EmberElementType.RelativeOid:
                     value = new RelativeOidValue(BerCodec.DecodeRelativeOid(frame.GetBuffer()));

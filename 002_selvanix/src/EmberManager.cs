@@ -95,7 +95,8 @@ namespace selvanix
         public void Subscribe(int[] path, ValueHandler handler)
         {
             // SequenceEqual compares element by element, so two different arrays with the same
-            // path count as duplicates.
+            // path count as duplicates. The lock keeps a dispatch from copying the list mid-add.
+            lock (registrations)
             if (registrations.Find(
                     delegate (HandlerRegistration registration) { return registration.Path.SequenceEqual(path); }
                     )
@@ -236,7 +237,7 @@ namespace selvanix
         {
             BerTagClass handler = this.StatusChanged;
 
-            if (MasterManager != null && client.GetHost().Contains(MasterManager.GetHost()))
+            if (client == MasterManager)
             {
                 this.masterConnected = connected;
 
@@ -246,7 +247,7 @@ namespace selvanix
                     return;
                 }
             }
-            else if (BackupManager != null && client.GetHost().Contains(BackupManager.GetHost()))
+            else if (client == BackupManager)
             {
                 this.backupConnected = connected;
 
@@ -338,8 +339,12 @@ namespace selvanix
                     }
                 }
             }
-            // A copy, since Subscribe may add to the list from another thread meanwhile.
-            foreach (HandlerRegistration registration in registrations.ToArray())
+            // A copy, taken under the lock, since Subscribe may add to the list from another
+            // thread meanwhile.
+            HandlerRegistration[] current;
+            lock (registrations)
+                current = registrations.ToArray();
+            foreach (HandlerRegistration registration in current)
             {
                 if ((value = message.FindNodeByPath(registration.Path)) != null)
                 {

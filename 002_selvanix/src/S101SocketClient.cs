@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using Crestron.SimplSharp;
 using Crestron.SimplSharp.CrestronSockets;
 
@@ -21,7 +22,10 @@ namespace selvanix
 
         public ConnectionStateHandler ConnectionChanged;
 
-        private byte[] buffer = new byte[8192];
+        /// <summary>
+        /// Received bytes not yet ended by a frame's end marker.
+        /// </summary>
+        private byte[] buffer = new byte[0];
         private CTimer timer;
 
         public delegate void ConnectionStateHandler(bool connected, S101SocketClient client);
@@ -43,8 +47,8 @@ namespace selvanix
                 if (handler != null)
                     this.ConnectionChanged = handler;
                 this.autoConnect = autoConnect;
-                // Without autoConnect no timer runs, so the receive loop starts only through
-                // OnTimer. Send alone connects but never starts receiving.
+                // Without autoConnect no timer runs, so the link comes up through OnTimer or
+                // Send, and either starts the receive loop.
                 if ((this.autoConnect))
                     this.SetTimer(new CTimer(this.OnTimer, null, interval, interval));
             }
@@ -110,11 +114,12 @@ namespace selvanix
 
             try
             {
-                // When disconnected, this call connects and drops the frame. The caller has to
-                // send again once the link is up.
+                // When disconnected, this call connects, starts receiving and drops the frame. The
+                // caller has to send again once the link is up.
                 if (this.client.ClientStatus != SocketStatus.SOCKET_STATUS_CONNECTED)
                 {
-                    this.client.ConnectToServer();
+                    if (this.client.ConnectToServer() == SocketErrorCodes.SOCKET_OK)
+                        this.client.ReceiveDataAsync(this.OnDataReceived);
                 }
                 else
                 {
@@ -180,23 +185,36 @@ namespace selvanix
             if (this.ValidateReceiveResult(count))
             {
                 byte[] incoming = tcpClient.IncomingDataBuffer;
-                // Each receive is decoded on its own. A frame split across reads fails its CRC and
-                // is dropped.
+                // The bytes are added to those kept from earlier reads, and each frame is decoded
+                // once its end marker (255) is in, so a frame split across reads arrives whole and
+                // every frame of a read is decoded.
                 int received = Math.Min(count, incoming.Length);
-                buffer = new byte[received];
-                Array.Copy(incoming, buffer, received);
-                byte[] frame = FrameCodec.DecodeFrame(this.buffer);
-                if (frame != null)
+                byte[] kept = buffer;
+                buffer = new byte[kept.Length + received];
+                Array.Copy(kept, buffer, kept.Length);
+                Array.Copy(incoming, 0, buffer, kept.Length, received);
+                int end;
+                while ((end = Array.IndexOf(this.buffer, (byte)255)) >= 0)
                 {
-                    this.lastMessage = new EmberEncoder();
-                    this.lastMessage.DecodeFrame(frame);
-                    var handler = this.FrameReceived;
-                    if (handler != null)
-                        handler(this.lastMessage);
+                    byte[] frame = FrameCodec.DecodeFrame(this.buffer);
+                    this.buffer = this.buffer.Skip(end + 1).ToArray();
+                    if (frame != null)
+                    {
+                        this.lastMessage = new EmberEncoder();
+                        this.lastMessage.DecodeFrame(frame);
+                        var handler = this.FrameReceived;
+                        if (handler != null)
+                            handler(this.lastMessage);
+                    }
                 }
                 // Re-arms the receive. If this step is skipped, no further data is read until the
                 // timer reconnects.
                 this.client.ReceiveDataAsync(this.OnDataReceived);
+            }
+            else
+            {
+                // A closed link's unfinished frame is not carried into the next connection.
+                this.buffer = new byte[0];
             }
         }
 
@@ -348,7 +366,8 @@ namespace selvanix
 
         private void SendValue(int[] path, TypedValue value)
         {
-            // The header always says Integer, even when the value is a string or a real.
+            // Context tag 2, Integer's number, is the parameter's value field; the value's own
+            // type tag, Integer, UTF8String or Real, is written inside it.
             var header = new Header {Context = EmberFilterField.cnt, Encoding = EmberElementType.Integer};
             var encoder = new EmberEncoder();
             byte[] data = encoder.EncodeSetValue(path, header, value);

@@ -62,15 +62,14 @@ namespace selvanix
             switch (type)
             {
                 case EmberElementType.Boolean:
-                    // A boolean is true only when its first byte is 255; any other non-zero byte
-                    // reads as false.
-                    value = new BooleanValue(state.GetBuffer()[0] == 255);
+                    // Any non-zero first byte is true.
+                    value = new BooleanValue(state.GetBuffer()[0] != 0);
                     break;
                 case EmberElementType.Integer:
                     value = new IntegerValue(BerCodec.ReadBigEndianInt(state.GetBuffer()));
                     break;
                 case EmberElementType.Utf8String:
-                    value = new StringValue(System.Text.Encoding.Default.GetString(state.GetBuffer(), 0, state.GetBuffer().Length));
+                    value = new StringValue(System.Text.Encoding.UTF8.GetString(state.GetBuffer(), 0, state.GetBuffer().Length));
                     break;
                 case EmberElementType.RelativeOid:
                     value = new RelativeOidValue(BerCodec.DecodeRelativeOid(state.GetBuffer()));
@@ -293,15 +292,11 @@ namespace selvanix
 
         public override void ProcessMessage(FrameState state)
         {
-            // A new pair object is started only at an end-of-content marker that follows a
-            // completed pair; otherwise the same object keeps being filled, so earlier entries may
-            // share it.
+            // A new pair object is started at a tag 0 that follows a completed pair, whatever other
+            // tags came between them.
             if (state.GetReader().Encoding == EmberElementType.EndOfContent && this.entryComplete)
             {
                 this.currentEntry = new ValuePair();
-            }
-            else
-            {
                 this.entryComplete = false;
             }
             Header header = state.GetReader();
@@ -325,8 +320,6 @@ namespace selvanix
             {
                 this.DecodeValue(ref this.currentEntry.Second, state.GetMode(), state);
                 this.entryComplete = true;
-                // The same object is both stored and reused until a fresh pair is made, so a later
-                // tag 0 without an end-of-content marker overwrites the entry just added.
                 this.Entries.Add(this.currentEntry);
                 return;
             }
@@ -395,7 +388,8 @@ namespace selvanix
         /// </summary>
         public override void ProcessMessage(FrameState state)
         {
-            // IsActive is set only by the two-argument ProcessMessage and is never cleared here.
+            // IsActive is set only by the two-argument ProcessMessage, together with the reader,
+            // and is never cleared here.
             if (this.IsActive())
             {
                 this.activeReader.ProcessMessage(state);
@@ -527,11 +521,10 @@ namespace selvanix
 
         /// <summary>
         /// Starts a nested element. If its tag matches, a fresh updater replaces the old one and
-        /// takes over decoding from then on.
+        /// takes over decoding from then on; any other nested element leaves the node as it was.
         /// </summary>
         public override void ProcessMessage(EmberElementType type, FrameState state)
         {
-            this.SetIsActive(true);
             Header header = state.GetReader();
             Header tag = new Header
             {
@@ -540,6 +533,7 @@ namespace selvanix
             };
             if (BerCodec.TagsEqual(header, tag))
             {
+                this.SetIsActive(true);
                 this.Updater = new EmberPropertyUpdater();
                 this.activeReader = this.Updater;
             }

@@ -59,6 +59,18 @@ namespace Selvanix.Tests
         }
 
         [Fact]
+        public void ElementsAfterOneOfIndefiniteLengthAreRead()
+        {
+            // The encoder writes indefinite lengths; an element is what it writes between the root
+            // collection's opening and its two closing end-of-contents.
+            byte[] first = new EmberEncoder().EncodeSetValue(new[] { 1, 1 }, ValueHeader, new StringValue("first"));
+            byte[] third = new EmberEncoder().EncodeSetValue(new[] { 1, 3 }, ValueHeader, new StringValue("third"));
+            byte[] frame = first.Take(first.Length - 4).Concat(third.Skip(13)).ToArray();
+            Assert.Equal("first", Decode(frame, new[] { 1, 1 }));
+            Assert.Equal("third", Decode(frame, new[] { 1, 3 }));
+        }
+
+        [Fact]
         public void FramesCarryTheCcittCrcAndEscapeReservedBytes()
         {
             byte[] frame = FrameCodec.EncodeFrame(Encoding.ASCII.GetBytes("123456789"));

@@ -11,22 +11,22 @@ namespace Selvanix.Tests
     /// <summary>
     /// The device stand-in (stubs/ember-device) at EMBER_DEVICE_HOST:EMBER_DEVICE_PORT, 127.0.0.1:9000
     /// by default. EmberManager is one per process and initialises once, so the first client does
-    /// it here, with a bad backup address, and waits for the master link.
+    /// it here and waits for the master link. The backup's address starts with the master's, as
+    /// 10.0.0.10 does with 10.0.0.1, and nothing answers there.
     /// </summary>
     internal static class Device
     {
         public static readonly string Host = Environment.GetEnvironmentVariable("EMBER_DEVICE_HOST") ?? "127.0.0.1";
         public static readonly ushort Port = ushort.Parse(Environment.GetEnvironmentVariable("EMBER_DEVICE_PORT") ?? "9000");
         public static readonly EmberPlusClient First = new EmberPlusClient();
-        public static readonly string FirstLinkReport;
+        public static readonly BlockingCollection<string> Links = new BlockingCollection<string>();
         static readonly Dictionary<string, Probe> probes = new Dictionary<string, Probe>();
 
         static Device()
         {
-            var links = new BlockingCollection<string>();
-            First.EmberClientConnectionUpdate = (master, backup) => links.Add(master + "," + backup);
-            First.Initialise(Host, Port, "backup", 9000, "", 1, 200);
-            links.TryTake(out FirstLinkReport, 5000);
+            First.EmberClientConnectionUpdate = (master, backup) => Links.Add(master + "," + backup);
+            First.Initialise(Host, Port, Host + "0", (ushort)(Port + 1), "", 1, 200);
+            while (Links.TryTake(out string report, 5000) && !report.StartsWith("1,")) { }
         }
 
         /// <summary>

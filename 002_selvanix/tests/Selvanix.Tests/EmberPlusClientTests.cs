@@ -1,3 +1,4 @@
+using System.Threading;
 using Xunit;
 
 namespace Selvanix.Tests
@@ -9,9 +10,16 @@ namespace Selvanix.Tests
     public class EmberPlusClientTests
     {
         [Fact]
-        public void InitialiseReportsTheMasterUpAndLeavesTheBadBackupOut()
+        public void InitialiseReportsTheMasterUpWhileTheBackupFailsToConnect()
         {
-            Assert.Equal("1,0", Device.FirstLinkReport);
+            // The backup's connect is tried, and reported, every 200 ms; reports from while the
+            // master link came up are passed over.
+            Thread.Sleep(300);
+            while (Device.Links.TryTake(out _)) { }
+            Thread.Sleep(1000);
+            string[] reports = Device.Links.ToArray();
+            Assert.True(reports.Length >= 3);
+            Assert.All(reports, report => Assert.Equal("1,0", report));
             Assert.Equal(0, Device.First.LicenceIsOk);
         }
 
@@ -49,8 +57,10 @@ namespace Selvanix.Tests
         [Fact]
         public void MatrixGetDirectoryReportsTheSourceOfTheTarget()
         {
+            var other = new Probe().Do(c => { c.SetMatrixParameterPath("1.4"); c.SetMatrixSourceAndTarget(0, 0); });
             var router = Device.For("1.4").Do(c => { c.SetMatrixParameterPath("1.4"); c.SetMatrixSourceAndTarget(0, 0); c.GetDirectory("1.4"); });
             Assert.Equal(1, router.Source());
+            Assert.Equal(1, other.Source());
         }
 
         [Fact]
@@ -95,6 +105,8 @@ namespace Selvanix.Tests
             level.Do(c => { c.SetParameterPath("1.5"); c.SetSignedness(0); c.SetRange(0, 0, 0, 0); c.SetRangedValue(0); }).Integer(v => v == 0);
             Assert.Equal(58981, level.Do(c => { c.SetRange(0, 65535, -90, 10); c.GetDirectory("1.5"); }).Integer());
             Assert.InRange(level.Do(c => c.SetRangedValue(32767)).Integer(), 32765, 32769);
+            // Signed, 32768 is -32768: the lower bound, -90, which comes back as 32768.
+            Assert.Equal(32768, level.Do(c => { c.SetSignedness(1); c.SetRangedValue(32768); }).Integer());
         }
 
         [Fact]

@@ -99,7 +99,7 @@ namespace Zenvatix.EmberPlus.ViewModels
         /// <summary>
         /// Responses can arrive off the UI thread, so every change to a collection goes through the
         /// dispatcher. The checks for an empty tree and the EmberTree[0] lookups, however, run on
-        /// the calling thread.
+        /// the calling thread, so the add of a root element is waited for.
         /// </summary>
         private void OnEmberResponse(Zenvatix.SimplSharp.EmberPlus.Glow.GlowDocument doc)
         {
@@ -123,12 +123,13 @@ namespace Zenvatix.EmberPlus.ViewModels
                                 var nodeName = node.Name;
 
                                 // A node whose parent path is empty becomes the root only while
-                                // the tree is still empty. Later nodes are placed beneath
-                                // EmberTree[0], which throws if the tree is empty and the element
-                                // is not at root level.
+                                // the tree is still empty; the dispatcher adds it before this
+                                // thread goes on. Later nodes are placed beneath EmberTree[0],
+                                // which throws if the tree is empty and the element is not at root
+                                // level.
                                 if(this.EmberTree.Count == 0 && parentPath.Length == 0)
                                 {
-                                    Application.Current.Dispatcher.BeginInvoke(new Action(() =>
+                                    Application.Current.Dispatcher.Invoke(new Action(() =>
                                     {
                                         EmberTree.Add(new EmberNodeViewModel(this, nodeName, nodePath));
                                     }));
@@ -240,7 +241,7 @@ namespace Zenvatix.EmberPlus.ViewModels
                                 // and clicking it invokes the function.
                                 if (this.EmberTree.Count == 0 && parentPath.Length == 0)
                                 {
-                                    Application.Current.Dispatcher.BeginInvoke(new Action(() =>
+                                    Application.Current.Dispatcher.Invoke(new Action(() =>
                                     {
                                         var newNode = new EmberNodeViewModel(this, nodeName, nodePath);
                                         newNode.IsFunction = true;

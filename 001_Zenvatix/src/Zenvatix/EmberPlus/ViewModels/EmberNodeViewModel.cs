@@ -155,14 +155,19 @@ namespace Zenvatix.EmberPlus.ViewModels
         /// <summary>
         /// Finds the node that should hold the element at path, assuming path.Length - 2 is its
         /// parent's depth. For path { 1, 2, 5 } the search starts at index 0, moves to the child
-        /// whose element 1 is 2, and returns it at index 1. Paths shorter than two, or children
-        /// with shorter paths, will throw on the array indexing.
+        /// whose element 1 is 2, and returns it at index 1. A root-level path, or one whose parent
+        /// is not in the tree, gives null; children with shorter paths will throw on the array
+        /// indexing.
         /// </summary>
         public EmberNodeViewModel LocateNodeByPath(int[] path, int index)
         {
             if (index == path.Length - 2 && this.NodePathArray[index] == path[index])
             {
                 return this;
+            }
+            if (index >= path.Length - 2)
+            {
+                return null;
             }
 
             foreach(var node in Children)

@@ -381,7 +381,8 @@ namespace Zenvatix.SimplSharp.EmberPlus
 
         /// <summary>
         /// A crosspoint update handler is installed only if EmberUpdateConnectionStates is already
-        /// set, so that delegate must be assigned before this call.
+        /// set, so that delegate must be assigned before this call. Each client's handler is added
+        /// once beside those of the other clients.
         /// </summary>
         public void SetMatrixParameterPath(SimplSharpString path)
         {
@@ -392,7 +393,8 @@ namespace Zenvatix.SimplSharp.EmberPlus
 				{
                     if (_EmberUpdateConnectionStates != null)
                     {
-                        this._EmberClient.RootChanged = new selvanix.EmberManager.RootHandler(DispatchConnectionStates);
+                        this._EmberClient.RootChanged -= new selvanix.EmberManager.RootHandler(DispatchConnectionStates);
+                        this._EmberClient.RootChanged += new selvanix.EmberManager.RootHandler(DispatchConnectionStates);
                     }
                 }
             }
@@ -516,9 +518,9 @@ namespace Zenvatix.SimplSharp.EmberPlus
                         // received value of 50 gives 50 * 655.35, about 32767.
                         float inverseRange = 65535.0f / (float)(this._outputUpperBound - this._outputLowerBound);
                         float returnValue = ((float)realValue.GetValueType() - this._outputLowerBound) * inverseRange;
-                        // In signed mode a negative result is wrapped by adding 65536 before the
-                        // cast to ushort.
-                        ushort returnValueUInt = (ushort)(this._Signedness ? (returnValue >= 0.0f ? returnValue : 65536.0f + returnValue) : returnValue);
+                        // In signed mode the 32768 shift of SetRangedValue is undone, so the lower
+                        // bound gives 32768 (-32768) and the middle of the range 0.
+                        ushort returnValueUInt = (ushort)(this._Signedness ? (returnValue >= 32768.0f ? returnValue - 32768.0f : returnValue + 32768.0f) : returnValue);
                         hndlInteger(returnValueUInt);
                     }
                     else
