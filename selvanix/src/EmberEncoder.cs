@@ -257,10 +257,6 @@ namespace selvanix
             valueType = value;
         }
 
-        public EmberElementType GetValueTypeOrDefault()
-        {
-            return this.GetValueType();
-        }
     }
 
     internal sealed class BooleanValue : TypedValue
@@ -278,7 +274,7 @@ namespace selvanix
             this.SetBooleanValue(value);
         }
 
-        public bool GetValueType()
+        public bool GetBooleanValue()
         {
             return this.booleanValue;
         }
@@ -304,7 +300,7 @@ namespace selvanix
             this.SetIntegerValue(value);
         }
 
-        public int GetValueType()
+        public int GetIntegerValue()
         {
             return this.integerValue;
         }
@@ -332,7 +328,7 @@ namespace selvanix
             this.SetOidValue(value);
         }
 
-        public int[] GetValueType()
+        public int[] GetOidValue()
         {
             return this.oidValue;
         }
@@ -358,7 +354,7 @@ namespace selvanix
             this.SetRealValue((float)value);
         }
 
-        public float GetValueType()
+        public float GetRealValue()
         {
             return this.realValue;
         }
@@ -384,7 +380,7 @@ namespace selvanix
             this.SetStringValue(value);
         }
 
-        public string GetValueType()
+        public string GetStringValue()
         {
             return this.stringValue;
         }
@@ -446,14 +442,14 @@ namespace selvanix
                 return null;
             foreach (ElementContainer container in this.rootCollection.Root.Children)
             {
-                if (!((Element)container).GetValueNode().GetValueType().SequenceEqual(path))
+                if (!container.GetPath().GetOidValue().SequenceEqual(path))
                 {
                     continue;
                 }
 
-                if (container.GetValueNode() != null && container.GetValueNode() is MultiChannelSelector)
+                if (container.GetContents() != null && container.GetContents() is MultiChannelSelector)
                 {
-                    return (container.GetValueNode() as MultiChannelSelector).Slot3;
+                    return (container.GetContents() as MultiChannelSelector).Slot3;
                 }
             }
 
@@ -547,7 +543,7 @@ namespace selvanix
 
             List<byte> result = new List<byte>();
             result.AddRange(BerCodec.EncodeIndefinite(header, request.Kind == EmberElementKind.QualifiedFunction ? EmberElementType.QualifiedFunction : EmberElementType.QualifiedNode));
-            result.AddRange(BerCodec.EncodeRelativeOid(header, ((Element)request).GetValueNode().GetValueType()));
+            result.AddRange(BerCodec.EncodeRelativeOid(header, request.GetPath().GetOidValue()));
             result.AddRange(BerCodec.EncodeIndefinite(new Header
             {
                 Context = EmberFilterField.Context,
@@ -575,7 +571,7 @@ namespace selvanix
 
             List<byte> result = new List<byte>();
             result.AddRange(BerCodec.EncodeIndefinite(header, EmberElementType.QualifiedMatrix));
-            result.AddRange(BerCodec.EncodeRelativeOid(header, ((Element)parameter).GetValueNode().GetValueType()));
+            result.AddRange(BerCodec.EncodeRelativeOid(header, parameter.GetPath().GetOidValue()));
             result.AddRange(BerCodec.EncodeSequenceTag(new Header
             {
                 Context = EmberFilterField.Context,
@@ -598,7 +594,7 @@ namespace selvanix
 
             List<byte> result = new List<byte>();
             result.AddRange(BerCodec.EncodeIndefinite(header, EmberElementType.QualifiedNode));
-            result.AddRange(BerCodec.EncodeRelativeOid(header, ((Element)request).GetValueNode().GetValueType()));
+            result.AddRange(BerCodec.EncodeRelativeOid(header, request.GetPath().GetOidValue()));
             result.AddRange(BerCodec.EncodeSequenceTag(new Header
             {
                 Context = EmberFilterField.Context,
@@ -713,23 +709,23 @@ namespace selvanix
 
             // A value still typed EndOfContent encodes as an empty set. Types other than Boolean,
             // Integer, UTF8String and Real are also silently omitted.
-            if (value.GetValueTypeOrDefault() != EmberElementType.EndOfContent)
+            if (value.GetValueType() != EmberElementType.EndOfContent)
             {
-                switch (value.GetValueTypeOrDefault())
+                switch (value.GetValueType())
                 {
                     case EmberElementType.Boolean:
                         // The `as` casts rely on the value's type tag matching its subclass. A
                         // mismatch yields null here.
-                        result.AddRange(BerCodec.EncodeBoolean(valueHeader, (value as BooleanValue).GetValueType()));
+                        result.AddRange(BerCodec.EncodeBoolean(valueHeader, (value as BooleanValue).GetBooleanValue()));
                         break;
                     case EmberElementType.Integer:
-                        result.AddRange(BerCodec.EncodeIntegerTagged(valueHeader, (value as IntegerValue).GetValueType()));
+                        result.AddRange(BerCodec.EncodeIntegerTagged(valueHeader, (value as IntegerValue).GetIntegerValue()));
                         break;
                     case EmberElementType.UTF8String:
-                        result.AddRange(BerCodec.EncodeUtf8String(valueHeader, (value as StringValue).GetValueType()));
+                        result.AddRange(BerCodec.EncodeUtf8String(valueHeader, (value as StringValue).GetStringValue()));
                         break;
                     case EmberElementType.Real:
-                        result.AddRange(BerCodec.EncodeReal(valueHeader, (value as RealValue).GetValueType()));
+                        result.AddRange(BerCodec.EncodeReal(valueHeader, (value as RealValue).GetRealValue()));
                         break;
                 }
             }
@@ -756,7 +752,7 @@ namespace selvanix
 
             List<byte> result = new List<byte>();
             result.AddRange(BerCodec.EncodeIndefinite(header, EmberElementType.QualifiedParameter));
-            result.AddRange(BerCodec.EncodeRelativeOid(header, ((Element)response).GetValueNode().GetValueType()));
+            result.AddRange(BerCodec.EncodeRelativeOid(header, response.GetPath().GetOidValue()));
             result.AddRange(BerCodec.EncodeIndefinite(new Header
             {
                 Context = EmberFilterField.Context,
@@ -839,17 +835,17 @@ namespace selvanix
                 {
                     // The path is still EndOfContent until the element's RelativeOid arrives. Only
                     // after that are values forwarded to the reader.
-                    if (((TypedValue)this.currentElement.GetValueNode()).GetValueType() != EmberElementType.EndOfContent)
+                    if (this.currentElement.GetPath().GetValueType() != EmberElementType.EndOfContent)
                     {
                         this.currentNode.ProcessMessage(this.frameState);
                     }
                     else if (tag == EmberElementType.RelativeOid)
                     {
-                        this.currentElement.GetValueNode().SetValueType(EmberElementType.RelativeOid);
-                        // The decoded path is stored in both the value node and the default node.
-                        // The handlers later overwrite the default node with the parent path.
-                        this.currentElement.GetValueNode().SetOidValue(BerCodec.DecodeRelativeOid(this.frameState.GetBuffer()));
-                        (this.currentElement as RootRequest).GetDefaultNode().SetOidValue(BerCodec.DecodeRelativeOid(this.frameState.GetBuffer()));
+                        this.currentElement.GetPath().SetValueType(EmberElementType.RelativeOid);
+                        // The decoded path is stored as both the path and the parent path. The
+                        // handlers later overwrite the parent path with the path's parent.
+                        this.currentElement.GetPath().SetOidValue(BerCodec.DecodeRelativeOid(this.frameState.GetBuffer()));
+                        (this.currentElement as RootRequest).GetParentPath().SetOidValue(BerCodec.DecodeRelativeOid(this.frameState.GetBuffer()));
                     }
                 }
             }
@@ -865,15 +861,15 @@ namespace selvanix
                         }
                         else
                         {
-                            if (((TypedValue)this.currentElement.GetValueNode()).GetValueType() != EmberElementType.EndOfContent)
+                            if (this.currentElement.GetPath().GetValueType() != EmberElementType.EndOfContent)
                             {
                                 this.multiSelector.ProcessMessage(this.frameState);
                             }
                             else if (tag == EmberElementType.RelativeOid)
                             {
-                                this.currentElement.GetValueNode().SetValueType(EmberElementType.RelativeOid);
-                                this.currentElement.GetValueNode().SetOidValue(BerCodec.DecodeRelativeOid(this.frameState.GetBuffer()));
-                                (this.currentElement as RouteResponse).GetDefaultNode().SetOidValue(BerCodec.DecodeRelativeOid(this.frameState.GetBuffer()));
+                                this.currentElement.GetPath().SetValueType(EmberElementType.RelativeOid);
+                                this.currentElement.GetPath().SetOidValue(BerCodec.DecodeRelativeOid(this.frameState.GetBuffer()));
+                                (this.currentElement as RouteResponse).GetParentPath().SetOidValue(BerCodec.DecodeRelativeOid(this.frameState.GetBuffer()));
                             }
                         }
 
@@ -886,15 +882,15 @@ namespace selvanix
                         }
                         else
                         {
-                            if (((TypedValue)this.currentElement.GetValueNode()).GetValueType() != EmberElementType.EndOfContent)
+                            if (this.currentElement.GetPath().GetValueType() != EmberElementType.EndOfContent)
                             {
                                 this.currentChannel.ProcessMessage(this.frameState);
                             }
                             else if (tag == EmberElementType.RelativeOid)
                             {
-                                this.currentElement.GetValueNode().SetValueType(EmberElementType.RelativeOid);
-                                this.currentElement.GetValueNode().SetOidValue(BerCodec.DecodeRelativeOid(this.frameState.GetBuffer()));
-                                (this.currentElement as RouteRequest).GetDefaultNode().SetOidValue(BerCodec.DecodeRelativeOid(this.frameState.GetBuffer()));
+                                this.currentElement.GetPath().SetValueType(EmberElementType.RelativeOid);
+                                this.currentElement.GetPath().SetOidValue(BerCodec.DecodeRelativeOid(this.frameState.GetBuffer()));
+                                (this.currentElement as RouteRequest).GetParentPath().SetOidValue(BerCodec.DecodeRelativeOid(this.frameState.GetBuffer()));
                             }
                         }
 
@@ -905,12 +901,12 @@ namespace selvanix
 
         private void HandleRouteElement(EmberElementKind kind, EmberElementType tag)
         {
-            int[] path = this.currentElement.GetValueNode().GetValueType();
+            int[] path = this.currentElement.GetPath().GetOidValue();
             // The parent path drops the last component, so {1,2,3} becomes {1,2}. An empty path
             // makes the array length -1 and throws.
             int[] parentPath = new int[path.Length - 1];
             Array.Copy(path, 0, parentPath, 0, path.Length - 1);
-            (this.currentElement as RouteRequest).GetDefaultNode().SetOidValue(parentPath);
+            (this.currentElement as RouteRequest).GetParentPath().SetOidValue(parentPath);
             // These encodings start a new child section, so the previously active channel is
             // deactivated before a new one may take over.
             if (this.frameState.GetReader().Encoding == EmberElementType.Boolean || this.frameState.GetReader().Encoding == EmberElementType.EndOfContent || this.frameState.GetReader().Encoding == EmberElementType.Integer)
@@ -923,11 +919,11 @@ namespace selvanix
 
             switch (this.frameState.GetReader().Encoding)
             {
-                // A Boolean-encoded context tag selects the element's own value node as the active
+                // A Boolean-encoded context tag selects the element's own contents as the active
                 // channel. Any other encoding feeds the current channel, if there is one.
                 case EmberElementType.Boolean:
-                    (this.currentElement as RouteRequest).GetValueNode().ApplyElementType(tag);
-                    this.currentChannel = (ChannelSelector)(this.currentElement as RouteRequest).GetValueNode();
+                    (this.currentElement as RouteRequest).GetContents().SetElementType(tag);
+                    this.currentChannel = (ChannelSelector)(this.currentElement as RouteRequest).GetContents();
                     break;
                 default:
                     if (this.currentChannel != null)
@@ -941,10 +937,10 @@ namespace selvanix
 
         private void HandleRootElement(EmberElementType tag)
         {
-            int[] path = this.currentElement.GetValueNode().GetValueType();
+            int[] path = this.currentElement.GetPath().GetOidValue();
             int[] parentPath = new int[path.Length - 1];
             Array.Copy(path, 0, parentPath, 0, path.Length - 1);
-            (this.currentElement as RootRequest).GetDefaultNode().SetOidValue(parentPath);
+            (this.currentElement as RootRequest).GetParentPath().SetOidValue(parentPath);
             // Each of these encodings opens a fresh child reader. The old one is deactivated first
             // so that only one reader receives values.
             if (this.frameState.GetReader().Encoding == EmberElementType.Boolean || this.frameState.GetReader().Encoding == EmberElementType.BitString || this.frameState.GetReader().Encoding == EmberElementType.OctetString || this.frameState.GetReader().Encoding == EmberElementType.EndOfContent || this.frameState.GetReader().Encoding == EmberElementType.Null)
@@ -958,8 +954,8 @@ namespace selvanix
             switch (this.frameState.GetReader().Encoding)
             {
                 case EmberElementType.Boolean:
-                    (this.currentElement as RootRequest).GetValueNode().ApplyElementType(tag);
-                    this.currentNode = (this.currentElement as RootRequest).GetValueNode();
+                    (this.currentElement as RootRequest).GetParameterNode().SetElementType(tag);
+                    this.currentNode = (this.currentElement as RootRequest).GetParameterNode();
                     break;
                 case EmberElementType.BitString:
                     (this.currentElement as RootRequest).SetQualifiedNode(new ValueCollector(tag));
@@ -991,10 +987,10 @@ namespace selvanix
 
         private void HandleRouteResponseElement(EmberElementType tag)
         {
-            int[] path = this.currentElement.GetValueNode().GetValueType();
+            int[] path = this.currentElement.GetPath().GetOidValue();
             int[] parentPath = new int[path.Length - 1];
             Array.Copy(path, 0, parentPath, 0, path.Length - 1);
-            (this.currentElement as RouteResponse).GetDefaultNode().SetOidValue(parentPath);
+            (this.currentElement as RouteResponse).GetParentPath().SetOidValue(parentPath);
             // Only Boolean opens a new selector here. All other encodings go to the existing
             // selector.
             if (this.frameState.GetReader().Encoding == EmberElementType.Boolean)
@@ -1008,8 +1004,8 @@ namespace selvanix
             switch (this.frameState.GetReader().Encoding)
             {
                 case EmberElementType.Boolean:
-                    (this.currentElement as RouteResponse).GetValueNode().ApplyElementType(tag);
-                    this.multiSelector = (MultiChannelSelector)(this.currentElement as RouteResponse).GetValueNode();
+                    (this.currentElement as RouteResponse).GetContents().SetElementType(tag);
+                    this.multiSelector = (MultiChannelSelector)(this.currentElement as RouteResponse).GetContents();
                     break;
                 default:
                     if (this.multiSelector != null)
@@ -1081,9 +1077,9 @@ namespace selvanix
     {
         public EmberElementKind Kind;
 
-        private RelativeOidValue valueNode;
+        private RelativeOidValue path;
 
-        private RelativeOidValue defaultNode;
+        private RelativeOidValue parentPath;
 
         private EmberElementContainer parameter;
 
@@ -1095,24 +1091,24 @@ namespace selvanix
         {
         }
 
-        public RelativeOidValue GetValueNode()
+        public RelativeOidValue GetPath()
         {
-            return this.valueNode;
+            return this.path;
         }
 
-        public void SetValueNode(RelativeOidValue value)
+        public void SetPath(RelativeOidValue value)
         {
-            this.valueNode = value;
+            this.path = value;
         }
 
-        public RelativeOidValue GetDefaultNode()
+        public RelativeOidValue GetParentPath()
         {
-            return this.defaultNode;
+            return this.parentPath;
         }
 
-        public void SetDefaultNode(RelativeOidValue value)
+        public void SetParentPath(RelativeOidValue value)
         {
-            this.defaultNode = value;
+            this.parentPath = value;
         }
 
         public EmberElementContainer GetParameter()
@@ -1138,16 +1134,16 @@ namespace selvanix
 
     internal class ElementContainer : Element
     {
-        private EmberNode containedValue;
+        private EmberNode contents;
 
-        public EmberNode GetValueNode()
+        public EmberNode GetContents()
         {
-            return this.containedValue;
+            return this.contents;
         }
 
-        public void SetContainedValue(EmberNode value)
+        public void SetContents(EmberNode value)
         {
-            containedValue = value;
+            contents = value;
         }
     }
 
@@ -1155,7 +1151,7 @@ namespace selvanix
     {
         private Qualifier qualifier;
 
-        public Qualifier GetValueNode()
+        public Qualifier GetQualifier()
         {
             return this.qualifier;
         }
@@ -1189,8 +1185,8 @@ namespace selvanix
             Kind = EmberElementKind.RootElementCollection;
             // The root element always carries the path {1}.
             int[] path = new int[] { 1 };
-            this.SetValueNode(new RelativeOidValue());
-            ((Element)this).GetValueNode().SetOidValue(path);
+            this.SetPath(new RelativeOidValue());
+            this.GetPath().SetOidValue(path);
         }
     }
 

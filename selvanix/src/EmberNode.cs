@@ -48,11 +48,6 @@ namespace selvanix
             }
         }
 
-        public void ApplyElementType(EmberElementType type)
-        {
-            this.SetElementType(type);
-        }
-
         /// <summary>
         /// Builds a typed value from the current buffer. Any type not listed here leaves value as
         /// it was, and its type is still stamped when it is non-null.
@@ -140,7 +135,7 @@ namespace selvanix
             this.handle = handle;
         }
 
-        public EmberNodeHandle GetValueNode()
+        public EmberNodeHandle GetHandle()
         {
             return this.handle;
         }
@@ -165,7 +160,7 @@ namespace selvanix
 
         private InvocationRequest rootNode;
 
-        public EmberParameterNode GetValueNode()
+        public EmberParameterNode GetParameterNode()
         {
             return this.parameterNode;
         }

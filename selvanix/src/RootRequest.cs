@@ -1,8 +1,8 @@
 namespace selvanix
 {
     /// <summary>
-    /// Invocation carrier for matrix connect and disconnect. Value and default are relative-OID
-    /// nodes so the path can be set on them before encoding.
+    /// Invocation carrier for matrix connect and disconnect. Its path and parent path are
+    /// relative-OID values, so the path can be set before encoding.
     /// </summary>
     internal sealed class RootRequest : EmberElementContainer
     {
@@ -13,8 +13,8 @@ namespace selvanix
         {
             base.Kind = EmberElementKind.QualifiedMatrix;
             base.SetParameterNode(new EmberParameterNode(EmberElementType.EndOfContent));
-            base.SetValueNode(new RelativeOidValue());
-            base.SetDefaultNode(new RelativeOidValue());
+            base.SetPath(new RelativeOidValue());
+            base.SetParentPath(new RelativeOidValue());
         }
     }
 }

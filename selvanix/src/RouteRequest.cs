@@ -11,10 +11,10 @@ namespace selvanix
         public RouteRequest()
         {
             base.Kind = EmberElementKind.QualifiedNode;
-            base.SetContainedValue(new ChannelSelector(EmberElementType.EndOfContent));
-            base.SetValueNode(new RelativeOidValue());
-            base.SetDefaultNode(new RelativeOidValue());
-            (base.GetValueNode() as ChannelSelector).ValueChanged += new System.EventHandler(this.OnValueChanged);
+            base.SetContents(new ChannelSelector(EmberElementType.EndOfContent));
+            base.SetPath(new RelativeOidValue());
+            base.SetParentPath(new RelativeOidValue());
+            (base.GetContents() as ChannelSelector).ValueChanged += new System.EventHandler(this.OnValueChanged);
         }
 
         /// <summary>
@@ -24,7 +24,7 @@ namespace selvanix
         private void OnValueChanged(object sender, System.EventArgs e)
         {
             if (sender is ChannelSelector)
-                this.SetName(((sender as ChannelSelector).Slot1 as StringValue).GetValueType());
+                this.SetName(((sender as ChannelSelector).Slot1 as StringValue).GetStringValue());
         }
     }
 }

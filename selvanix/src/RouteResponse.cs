@@ -13,10 +13,10 @@ namespace selvanix
         public RouteResponse()
         {
             base.Kind = EmberElementKind.QualifiedParameter;
-            this.SetContainedValue(new MultiChannelSelector(EmberElementType.EndOfContent));
-            this.SetValueNode(new RelativeOidValue());
-            this.SetDefaultNode(new RelativeOidValue());
-            this.GetValueNode().ValueChanged += this.OnValueChanged;
+            this.SetContents(new MultiChannelSelector(EmberElementType.EndOfContent));
+            this.SetPath(new RelativeOidValue());
+            this.SetParentPath(new RelativeOidValue());
+            this.GetContents().ValueChanged += this.OnValueChanged;
         }
 
         private void OnValueChanged(object sender, EventArgs e)
@@ -26,7 +26,7 @@ namespace selvanix
                 return;
             // Casts Slot1 to StringValue. If Slot1 is not a StringValue the cast yields null and
             // the call throws.
-            this.SetName(((sender as MultiChannelSelector).Slot1 as StringValue).GetValueType());
+            this.SetName(((sender as MultiChannelSelector).Slot1 as StringValue).GetStringValue());
         }
     }
 }

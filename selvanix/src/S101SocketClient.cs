@@ -246,9 +246,9 @@ namespace selvanix
             }
             RouteRequest request = new RouteRequest();
             request.Kind = kind;
-            ((Element)request).GetValueNode().SetValueType(EmberElementType.RelativeOid);
+            request.GetPath().SetValueType(EmberElementType.RelativeOid);
             int[] oid = path;
-            ((Element)request).GetValueNode().SetOidValue(oid);
+            request.GetPath().SetOidValue(oid);
             request.Children.Add(new InvocationElement(command));
             root.Root.Children.Add(request);
             this.SendRequest(root);
@@ -272,9 +272,9 @@ namespace selvanix
             // GetDirectory.
             RouteResponse response = new RouteResponse();
 
-            ((Element)response).GetValueNode().SetValueType(EmberElementType.RelativeOid);
+            response.GetPath().SetValueType(EmberElementType.RelativeOid);
             int[] oid = path;
-            ((Element)response).GetValueNode().SetOidValue(oid);
+            response.GetPath().SetOidValue(oid);
 
             response.Children.Add(new InvocationElement(InvocationElement.CommandType.GetDirectory));
             root.Root.Children.Add(response);
@@ -314,7 +314,7 @@ namespace selvanix
         }
 
         /// <summary>
-        /// Shared by connect and disconnect. The path is set on the request's value node before
+        /// Shared by connect and disconnect. The path is set on the request before
         /// encoding.
         /// </summary>
         private void SendInvocation(int[] path, InvocationRequest invocation)
@@ -322,7 +322,7 @@ namespace selvanix
             var root = new RootCollection();
             RootRequest request = new RootRequest();
             request.SetRootNode(invocation);
-            ((Element)request).GetValueNode().SetOidValue(path);
+            request.GetPath().SetOidValue(path);
             root.Root.SetParameter(request);
             EmberEncoder encoder = new EmberEncoder();
             byte[] data = encoder.EncodeRootParameter(root);

@@ -73,14 +73,14 @@ namespace TestingEmberPlusApp
             {
                 GlowElement element;
                 if (child is RouteResponse)
-                    element = new GlowQualifiedParameter { contents = { Value = ToData((child as RouteResponse).GetValueNode() as MultiChannelSelector) } };
+                    element = new GlowQualifiedParameter { contents = { Value = ToData((child as RouteResponse).GetContents() as MultiChannelSelector) } };
                 else if (child.Kind == EmberElementKind.QualifiedFunction)
                     element = new GlowQualifiedFunction();
                 else
                     element = new GlowQualifiedNode();
                 element.Name = child.GetName();
-                element.path = new DataPath { Value = child.GetValueNode().GetValueType() };
-                element.parentPath = new DataPath { Value = child.GetDefaultNode().GetValueType() };
+                element.path = new DataPath { Value = child.GetPath().GetOidValue() };
+                element.parentPath = new DataPath { Value = child.GetParentPath().GetOidValue() };
                 root.Children.Add(element);
             }
             handler(new GlowDocument { Root = root });
@@ -93,13 +93,13 @@ namespace TestingEmberPlusApp
         {
             TypedValue value = selector.Slot3;
             if (value is IntegerValue)
-                return new DataInteger { Value = (value as IntegerValue).GetValueType() };
+                return new DataInteger { Value = (value as IntegerValue).GetIntegerValue() };
             if (value is StringValue)
-                return new DataString { Value = (value as StringValue).GetValueType() };
+                return new DataString { Value = (value as StringValue).GetStringValue() };
             if (value is RelativeOidValue)
-                return new DataPath { Value = (value as RelativeOidValue).GetValueType() };
+                return new DataPath { Value = (value as RelativeOidValue).GetOidValue() };
             if (value is BooleanValue)
-                return new DataBoolean { Value = (value as BooleanValue).GetValueType() };
+                return new DataBoolean { Value = (value as BooleanValue).GetBooleanValue() };
             return null;
         }
     }

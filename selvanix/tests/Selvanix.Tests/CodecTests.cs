@@ -84,7 +84,7 @@ namespace Selvanix.Tests
         {
             var decoder = new EmberEncoder();
             decoder.DecodeFrame(frame);
-            return (decoder.FindNodeByPath(path) as StringValue).GetValueType();
+            return (decoder.FindNodeByPath(path) as StringValue).GetStringValue();
         }
 
         static byte[] Parameter(int number, string value)

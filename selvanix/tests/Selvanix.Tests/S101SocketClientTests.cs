@@ -22,7 +22,7 @@ namespace Selvanix.Tests
             var values = new BlockingCollection<string>();
             var client = new S101SocketClient(Device.Host, (ushort)((IPEndPoint)listener.LocalEndpoint).Port, false, 0, null);
             // As EmberManager reads each frame; a keep-alive request holds no elements.
-            client.FrameReceived = message => values.Add((message.FindNodeByPath(new[] { 1, 2 }) as StringValue)?.GetValueType());
+            client.FrameReceived = message => values.Add((message.FindNodeByPath(new[] { 1, 2 }) as StringValue)?.GetStringValue());
             client.OnTimer(null);
             using (Socket device = listener.AcceptSocket())
             {
@@ -46,7 +46,7 @@ namespace Selvanix.Tests
             client.SendGetDirectory(new[] { 1, 2 });
             client.SendGetDirectory(new[] { 1, 2 });
             Assert.True(replies.TryTake(out EmberEncoder reply, 5000));
-            Assert.Equal("Studio A", (reply.FindNodeByPath(new[] { 1, 2 }) as StringValue).GetValueType());
+            Assert.Equal("Studio A", (reply.FindNodeByPath(new[] { 1, 2 }) as StringValue).GetStringValue());
             client.Disconnect();
         }
 

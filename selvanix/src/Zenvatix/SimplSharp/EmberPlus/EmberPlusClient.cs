@@ -498,9 +498,9 @@ namespace Zenvatix.SimplSharp.EmberPlus
                     // Negative signed values are wrapped back into 16 bits, e.g. -1 becomes 65535,
                     // which mirrors SetIntegerValue.
                     if (this._Signedness)
-                        ret = (ushort)(integerValue.GetValueType() < 0 ? integerValue.GetValueType() + 0x10000 : integerValue.GetValueType());
+                        ret = (ushort)(integerValue.GetIntegerValue() < 0 ? integerValue.GetIntegerValue() + 0x10000 : integerValue.GetIntegerValue());
                     else
-                        ret = (ushort)integerValue.GetValueType();
+                        ret = (ushort)integerValue.GetIntegerValue();
 
                     hndlInteger(ret);
                 }
@@ -517,7 +517,7 @@ namespace Zenvatix.SimplSharp.EmberPlus
                         // Does the reverse of SetRangedValue. Example: with a range of 0 to 100, a
                         // received value of 50 gives 50 * 655.35, about 32767.
                         float inverseRange = 65535.0f / (float)(this._outputUpperBound - this._outputLowerBound);
-                        float returnValue = ((float)realValue.GetValueType() - this._outputLowerBound) * inverseRange;
+                        float returnValue = (realValue.GetRealValue() - this._outputLowerBound) * inverseRange;
                         // In signed mode the 32768 shift of SetRangedValue is undone, so the lower
                         // bound gives 32768 (-32768) and the middle of the range 0.
                         ushort returnValueUInt = (ushort)(this._Signedness ? (returnValue >= 32768.0f ? returnValue - 32768.0f : returnValue + 32768.0f) : returnValue);
@@ -525,7 +525,7 @@ namespace Zenvatix.SimplSharp.EmberPlus
                     }
                     else
                     {
-                        ushort returnValueInt = (ushort)(this._Signedness ? (realValue.GetValueType() >= 0.0f ? realValue.GetValueType() : 65536.0f + realValue.GetValueType()) : realValue.GetValueType());
+                        ushort returnValueInt = (ushort)(this._Signedness ? (realValue.GetRealValue() >= 0.0f ? realValue.GetRealValue() : 65536.0f + realValue.GetRealValue()) : realValue.GetRealValue());
                         hndlInteger(returnValueInt);
                     }
                 }
@@ -536,7 +536,7 @@ namespace Zenvatix.SimplSharp.EmberPlus
                 if (hndlString != null)
                 {
                     selvanix.StringValue stringValue = (message as selvanix.StringValue);
-                    hndlString((SimplSharpString)stringValue.GetValueType());
+                    hndlString((SimplSharpString)stringValue.GetStringValue());
                 }
             }
         }
@@ -562,11 +562,11 @@ namespace Zenvatix.SimplSharp.EmberPlus
             {
                 // Assumes each entry's First is an IntegerValue and its Second is a
                 // RelativeOidValue; any other type causes a null dereference.
-                if ((con.First as selvanix.IntegerValue).GetValueType() != _switchTarget) continue;
+                if ((con.First as selvanix.IntegerValue).GetIntegerValue() != _switchTarget) continue;
 
-                if ((con.Second as selvanix.RelativeOidValue).GetValueType().Length == 1)
+                if ((con.Second as selvanix.RelativeOidValue).GetOidValue().Length == 1)
                 {
-                    source = (UInt32)(con.Second as selvanix.RelativeOidValue).GetValueType()[0];
+                    source = (UInt32)(con.Second as selvanix.RelativeOidValue).GetOidValue()[0];
                     if (hndlConnectionStates != null)
                     {
                         hndlConnectionStates((ushort)source);
