@@ -14,11 +14,11 @@ namespace selvanix
     {
         private static readonly string logPrefix = "EmberPlus/Core";
 
-        public S101SocketClient MasterManager;
+        public S101SocketClient MasterClient;
 
-        public S101SocketClient BackupManager;
+        public S101SocketClient BackupClient;
 
-        public List<S101SocketClient> Managers = new List<S101SocketClient>();
+        public List<S101SocketClient> Clients = new List<S101SocketClient>();
 
         private bool masterConnected;
 
@@ -36,9 +36,9 @@ namespace selvanix
         /// </summary>
         private static List<HandlerRegistration> registrations;
 
-        public RootHandler RootChanged;
+        public CrosspointsHandler CrosspointsChanged;
 
-        public BerTagClass StatusChanged;
+        public ConnectionStatusHandler StatusChanged;
 
         private static bool initialised;
 
@@ -141,7 +141,7 @@ namespace selvanix
         /// <summary>
         /// Runs its body at most once per process. Later calls are ignored while the initialised
         /// flag is set, even when they pass different addresses or keys. An invalid address leaves
-        /// that manager null and out of Managers, and the rest still initialises.
+        /// that client null and out of Clients, and the rest still initialises.
         /// </summary>
         public void Initialise(
                      SimplSharpString masterAddress,
@@ -151,7 +151,7 @@ namespace selvanix
                      SimplSharpString licenceKey,
                      ushort enableFlag,
                      ushort setting,
-                     BerTagClass statusHandler
+                     ConnectionStatusHandler statusHandler
                      )
         {
             try
@@ -171,12 +171,12 @@ namespace selvanix
 
                     if (this.IsValidIpAddress(masterAddress.ToString()))
                     {
-                        MasterManager = new S101SocketClient(masterAddress.ToString(), masterPort, (enableFlag != 0), setting, new S101SocketClient.ConnectionStateHandler(this.OnConnectionChanged))
+                        MasterClient = new S101SocketClient(masterAddress.ToString(), masterPort, (enableFlag != 0), setting, new S101SocketClient.ConnectionStateHandler(this.OnConnectionChanged))
                         {
                             FrameReceived = new S101SocketClient.FrameHandler(this.DispatchMessage)
                         };
 
-                        Managers.Add(MasterManager);
+                        Clients.Add(MasterClient);
                     }
                     else
                     {
@@ -185,12 +185,12 @@ namespace selvanix
 
                     if (this.IsValidIpAddress(backupAddress.ToString()))
                     {
-                        BackupManager = new S101SocketClient(backupAddress.ToString(), backupPort, (enableFlag != 0), setting, new S101SocketClient.ConnectionStateHandler(this.OnConnectionChanged))
+                        BackupClient = new S101SocketClient(backupAddress.ToString(), backupPort, (enableFlag != 0), setting, new S101SocketClient.ConnectionStateHandler(this.OnConnectionChanged))
                         {
                             FrameReceived = new S101SocketClient.FrameHandler(this.DispatchMessage)
                         };
 
-                        Managers.Add(BackupManager);
+                        Clients.Add(BackupClient);
                     }
                     else
                     {
@@ -235,9 +235,9 @@ namespace selvanix
 
         private void OnConnectionChanged(bool connected, S101SocketClient client)
         {
-            BerTagClass handler = this.StatusChanged;
+            ConnectionStatusHandler handler = this.StatusChanged;
 
-            if (client == MasterManager)
+            if (client == MasterClient)
             {
                 this.masterConnected = connected;
 
@@ -247,7 +247,7 @@ namespace selvanix
                     return;
                 }
             }
-            else if (client == BackupManager)
+            else if (client == BackupClient)
             {
                 this.backupConnected = connected;
 
@@ -331,7 +331,7 @@ namespace selvanix
                     request = (RootRequest)rootCollection.Root.GetParameter();
                     if (request.GetSequenceNode() != null && request.GetSequenceNode().Entries != null && request.GetSequenceNode().Entries.Count > 0)
                     {
-                        RootHandler handler = this.RootChanged;
+                        CrosspointsHandler handler = this.CrosspointsChanged;
                         if (handler != null)
                         {
                             handler(request.GetSequenceNode());
@@ -353,11 +353,11 @@ namespace selvanix
             }
         }
 
-        public delegate void RootHandler(EmberSequenceNode sequence);
+        public delegate void CrosspointsHandler(EmberSequenceNode sequence);
 
         /// <summary>
         /// The arguments are always the current master and backup connection flags, in that order.
         /// </summary>
-        public delegate void BerTagClass(bool masterConnected, bool backupConnected);
+        public delegate void ConnectionStatusHandler(bool masterConnected, bool backupConnected);
     }
 }

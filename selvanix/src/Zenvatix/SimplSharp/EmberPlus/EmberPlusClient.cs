@@ -16,7 +16,7 @@ namespace Zenvatix.SimplSharp.EmberPlus
         static readonly string CLASS_NAME = "EmberPlus/EmberPlusClient";
         /// <summary>
         /// Static, so every client instance in the program serialises its sends across the same
-        /// manager lists, not just its own.
+        /// manager and its clients, not just its own.
         /// </summary>
         static CCriticalSection criticalSection = new CCriticalSection();
 
@@ -24,14 +24,14 @@ namespace Zenvatix.SimplSharp.EmberPlus
         /// Taken from EmberManager.GetInstance, so all clients share one manager and its master and
         /// backup connections.
         /// </summary>
-        selvanix.EmberManager _EmberClient;
+        selvanix.EmberManager _emberManager;
         int[]             _parameterPath;
 
         #region Constructor
 
         public EmberPlusClient()
         {
-            this._EmberClient = selvanix.EmberManager.GetInstance();
+            this._emberManager = selvanix.EmberManager.GetInstance();
         }
         #endregion
 
@@ -119,14 +119,14 @@ namespace Zenvatix.SimplSharp.EmberPlus
         /// <summary>
         /// Reports 1 or 0 because the control logic takes ushort rather than bool.
         /// </summary>
-        public ushort LicenceIsOk { get { return (ushort)((_EmberClient.IsConfigured()) ? 1 : 0); } }
+        public ushort LicenceIsOk { get { return (ushort)((_emberManager.IsConfigured()) ? 1 : 0); } }
         #endregion
 
         public void Initialise(SimplSharpString masterIpAddress, ushort masterPort, SimplSharpString backupIpAddress, ushort backupPort, SimplSharpString licence, ushort useKeepAlive, ushort keepAliveTimer)
         {
             // The manager calls OnEmberClientConnection back whenever the master or backup link
             // state changes.
-            _EmberClient.Initialise(masterIpAddress, masterPort, backupIpAddress, backupPort, licence, useKeepAlive, keepAliveTimer, new selvanix.EmberManager.BerTagClass(OnEmberClientConnection));
+            _emberManager.Initialise(masterIpAddress, masterPort, backupIpAddress, backupPort, licence, useKeepAlive, keepAliveTimer, new selvanix.EmberManager.ConnectionStatusHandler(OnEmberClientConnection));
         }
 
         public void SetParameterPath(SimplSharpString path)
@@ -136,9 +136,9 @@ namespace Zenvatix.SimplSharp.EmberPlus
             _parameterPath = ParsePath(path.ToString ());
             try
             {
-                if (this._EmberClient != null)
+                if (this._emberManager != null)
 				{
-                    this._EmberClient.Subscribe(_parameterPath, new selvanix.ValueHandler(hndlMessageRx));
+                    this._emberManager.Subscribe(_parameterPath, new selvanix.ValueHandler(hndlMessageRx));
                 }
             }
             catch (Exception e)
@@ -191,12 +191,12 @@ namespace Zenvatix.SimplSharp.EmberPlus
             // parameter path unchanged.
             int[] _parameterPath = ParsePath(path.ToString ());
 
-            if (_EmberClient == null)
+            if (_emberManager == null)
                 return;
 
-            if (_EmberClient.Managers.Count == 0)
+            if (_emberManager.Clients.Count == 0)
 				return;
-            if (!_EmberClient.IsTrialValid())
+            if (!_emberManager.IsTrialValid())
 				return;
 
             SendPath( _parameterPath);
@@ -224,7 +224,7 @@ namespace Zenvatix.SimplSharp.EmberPlus
                 criticalSection.Enter();
 
 
-                foreach (selvanix.S101SocketClient deviceContext in _EmberClient.Managers)
+                foreach (selvanix.S101SocketClient deviceContext in _emberManager.Clients)
                 {
                     if (!deviceContext.IsConnected())
                         continue;
@@ -241,11 +241,11 @@ namespace Zenvatix.SimplSharp.EmberPlus
         {
             int valueInt;
            
-            if (_EmberClient == null)
+            if (_emberManager == null)
                 return;
-            if (_EmberClient.Managers.Count == 0)
+            if (_emberManager.Clients.Count == 0)
                 return;
-            if (!_EmberClient.IsTrialValid())
+            if (!_emberManager.IsTrialValid())
                 return;
 
             if (_Signedness)
@@ -263,7 +263,7 @@ namespace Zenvatix.SimplSharp.EmberPlus
                 criticalSection.Enter();
 
 
-                foreach (selvanix.S101SocketClient deviceContext in _EmberClient.Managers)
+                foreach (selvanix.S101SocketClient deviceContext in _emberManager.Clients)
                 {
                     if (!deviceContext.IsConnected())
                         continue;
@@ -282,11 +282,11 @@ namespace Zenvatix.SimplSharp.EmberPlus
         /// </summary>
         public void SetRangedValue(ushort value)
         {
-            if (_EmberClient == null)
+            if (_emberManager == null)
                 return;
-            if (_EmberClient.Managers.Count == 0)
+            if (_emberManager.Clients.Count == 0)
                 return;
-            if (!_EmberClient.IsTrialValid())
+            if (!_emberManager.IsTrialValid())
                 return;
 
             float dataValue;
@@ -304,7 +304,7 @@ namespace Zenvatix.SimplSharp.EmberPlus
             {
                 criticalSection.Enter();
             
-                foreach (selvanix.S101SocketClient deviceContext in _EmberClient.Managers)
+                foreach (selvanix.S101SocketClient deviceContext in _emberManager.Clients)
                 {
                     if (deviceContext.IsConnected())
                     {
@@ -320,16 +320,16 @@ namespace Zenvatix.SimplSharp.EmberPlus
 
         public void SetStringValue(SimplSharpString value)
         {
-            if (_EmberClient == null)
+            if (_emberManager == null)
                 return;
-            if (_EmberClient.Managers.Count == 0)
+            if (_emberManager.Clients.Count == 0)
                 return;
-            if (!_EmberClient.IsTrialValid())
+            if (!_emberManager.IsTrialValid())
                 return;
             try
             {
                 criticalSection.Enter();
-                foreach (selvanix.S101SocketClient deviceContext in _EmberClient.Managers)
+                foreach (selvanix.S101SocketClient deviceContext in _emberManager.Clients)
                 {
                     if (deviceContext.IsConnected())
                     {
@@ -389,12 +389,12 @@ namespace Zenvatix.SimplSharp.EmberPlus
             _parameterPath = ParsePath(path.ToString ());
             try
             {
-                if (this._EmberClient != null)
+                if (this._emberManager != null)
 				{
                     if (_EmberUpdateConnectionStates != null)
                     {
-                        this._EmberClient.RootChanged -= new selvanix.EmberManager.RootHandler(DispatchConnectionStates);
-                        this._EmberClient.RootChanged += new selvanix.EmberManager.RootHandler(DispatchConnectionStates);
+                        this._emberManager.CrosspointsChanged -= new selvanix.EmberManager.CrosspointsHandler(DispatchConnectionStates);
+                        this._emberManager.CrosspointsChanged += new selvanix.EmberManager.CrosspointsHandler(DispatchConnectionStates);
                     }
                 }
             }
@@ -407,11 +407,11 @@ namespace Zenvatix.SimplSharp.EmberPlus
         // Connect matrix
         public void ConnectSourceToTarget(ushort target, ushort source)
         {
-            if (this._EmberClient == null)
+            if (this._emberManager == null)
                 return;
-            if (this._EmberClient.Managers.Count == 0)
+            if (this._emberManager.Clients.Count == 0)
                 return;
-            if (!this._EmberClient.IsTrialValid())
+            if (!this._emberManager.IsTrialValid())
                 return;
 
             try
@@ -429,7 +429,7 @@ namespace Zenvatix.SimplSharp.EmberPlus
                     _switchSource = source;
 
 
-                    foreach (selvanix.S101SocketClient deviceContext in _EmberClient.Managers)
+                    foreach (selvanix.S101SocketClient deviceContext in _emberManager.Clients)
                     {
                         if (deviceContext.IsConnected())
                         {
@@ -450,11 +450,11 @@ namespace Zenvatix.SimplSharp.EmberPlus
 
         public void DisconnectSourceFromTarget(ushort target, ushort source)
         {
-            if (this._EmberClient == null)
+            if (this._emberManager == null)
                 return;
-            if (this._EmberClient.Managers.Count == 0)
+            if (this._emberManager.Clients.Count == 0)
                 return;
-            if (!this._EmberClient.IsTrialValid())
+            if (!this._emberManager.IsTrialValid())
                 return;
 
             try
@@ -462,7 +462,7 @@ namespace Zenvatix.SimplSharp.EmberPlus
                 try
                 {
                     criticalSection.Enter();
-                    foreach (selvanix.S101SocketClient deviceContext in this._EmberClient.Managers)
+                    foreach (selvanix.S101SocketClient deviceContext in this._emberManager.Clients)
                     {
                         if (deviceContext.IsConnected())
                         {
