@@ -53,10 +53,10 @@ namespace selvanix
             return i;
         }
 
-        private static bool IsConstructed(Header header)
+        private static bool IsApplication(Header header)
         {
-            // Bit 32768 (0x8000) in the encoding value flags an application-constructed type. It
-            // is stripped before the tag number is written.
+            // Bit 32768 (0x8000) in the encoding value flags an application type. It is stripped
+            // before the tag number is written.
             return ((int)header.Encoding & 32768) != 0;
         }
 
@@ -87,12 +87,12 @@ namespace selvanix
         /// <returns>A byte range containing with the encoded class.</returns>
         public static byte[] EncodeTagHeader(Header header, bool constructed)
         {
-            EmberFilterField tagClass;
+            BerTagClass tagClass;
             if (header.Context == 0)
             {
-                tagClass = (BerCodec.IsConstructed(header)
-                            ? EmberFilterField.Constructed
-                            : EmberFilterField.Primitive);
+                tagClass = (BerCodec.IsApplication(header)
+                            ? BerTagClass.Application
+                            : BerTagClass.Universal);
             }
             else
             {
@@ -245,7 +245,7 @@ namespace selvanix
             {
                 List<byte> list2 = list;
                 Header argumentsHeader = new Header();
-                argumentsHeader.Context = EmberFilterField.Context;
+                argumentsHeader.Context = BerTagClass.ContextSpecific;
                 argumentsHeader.Encoding = EmberElementType.Boolean;
                 list2.AddRange(BerCodec.EncodeRelativeOid(argumentsHeader, request.GetArguments()));
             }
@@ -254,7 +254,7 @@ namespace selvanix
             {
                 List<byte> list3 = list;
                 Header callbackHeader = new Header();
-                callbackHeader.Context = EmberFilterField.Context;
+                callbackHeader.Context = BerTagClass.ContextSpecific;
                 callbackHeader.Encoding = EmberElementType.Integer;
                 list3.AddRange(BerCodec.EncodeInteger(callbackHeader, (int)request.GetCallback()));
             }
@@ -263,7 +263,7 @@ namespace selvanix
             {
                 List<byte> list4 = list;
                 Header errorHeader = new Header();
-                errorHeader.Context = EmberFilterField.Context;
+                errorHeader.Context = BerTagClass.ContextSpecific;
                 errorHeader.Encoding = EmberElementType.BitString;
                 list4.AddRange(BerCodec.EncodeInteger(errorHeader, (int)request.GetErrorHandler()));
             }
@@ -295,7 +295,7 @@ namespace selvanix
             List<byte> list = new List<byte>();
             Header key = new Header();
             // Context tags that wrap a value are always written constructed.
-            key.Context = (EmberFilterField)((byte)(header.Context) | constructedFlag);
+            key.Context = (BerTagClass)((byte)(header.Context) | constructedFlag);
             key.Encoding = header.Encoding;
             list.AddRange(BerCodec.EncodeIdentifier(key));
             list.AddRange(BerCodec.EncodeLength(length));
@@ -303,12 +303,12 @@ namespace selvanix
         }
 
         /// <summary>
-        ///   Checks BER encoded value is constructed.
+        ///   Checks whether the type is an application type.
         /// </summary>
         /// <returns>
-        ///   <c>true</c> if the specified type is constructed; otherwise, <c>false</c>.
+        ///   <c>true</c> if the specified type is an application type; otherwise, <c>false</c>.
         /// </returns>
-        private static bool IsConstructed(EmberElementType type)
+        private static bool IsApplication(EmberElementType type)
         {
             return ((int)type & 32768) != 0;
         }
@@ -322,13 +322,13 @@ namespace selvanix
         public static byte[] EncodeTagNumber(EmberElementType type, bool constructed)
         {
             Header header = new Header();
-            EmberFilterField tagClass = (BerCodec.IsConstructed(type) ? EmberFilterField.Constructed : EmberFilterField.Primitive);
-            header.Context = (EmberFilterField)((int)tagClass & 192);
+            BerTagClass tagClass = (BerCodec.IsApplication(type) ? BerTagClass.Application : BerTagClass.Universal);
+            header.Context = (BerTagClass)((int)tagClass & 192);
             // Clears the 0x8000 application flag so only the tag number reaches the identifier
             // octet.
             header.Encoding = (EmberElementType)((int)type & ~32768);
             if (constructed)
-                header.Context = (EmberFilterField)((byte)header.Context | constructedFlag);
+                header.Context = (BerTagClass)((byte)header.Context | constructedFlag);
 
             if ((byte)header.Encoding < 31)
             {
@@ -398,7 +398,7 @@ namespace selvanix
             Header value = header;
             // 224 (0xE0) keeps the class and constructed bits and drops the tag-number bits of the
             // context.
-            value.Context = (EmberFilterField)((byte)(header.Context) & 224);
+            value.Context = (BerTagClass)((byte)(header.Context) & 224);
             if ((byte)(value.Encoding) < 31)
             {
                 list.Add((byte)((byte)(value.Context) | (byte)(value.Encoding) & 31));
@@ -587,7 +587,7 @@ namespace selvanix
 
         private static EmberElementType GetElementType(Header header)
         {
-            bool flag = (EmberFilterField)((int)header.Context & 192) == EmberFilterField.Constructed;
+            bool flag = (BerTagClass)((int)header.Context & 192) == BerTagClass.Application;
             if (flag)
                 return (EmberElementType)((int)header.Encoding | 32768);
             else
@@ -600,9 +600,9 @@ namespace selvanix
                 return null;
 
             if (set)
-                header.Context = (EmberFilterField)((int)header.Context | BerCodec.constructedFlag);
+                header.Context = (BerTagClass)((int)header.Context | BerCodec.constructedFlag);
             else
-                header.Context = (EmberFilterField)((int)header.Context & ~BerCodec.constructedFlag);
+                header.Context = (BerTagClass)((int)header.Context & ~BerCodec.constructedFlag);
 
             return header;
         }
@@ -611,7 +611,7 @@ namespace selvanix
         {
             byte b = value;
             Header result = new Header();
-            result.Context = (EmberFilterField)(b & -32);
+            result.Context = (BerTagClass)(b & -32);
             result.Encoding = (EmberElementType)(b & 31);
             return result;
         }

@@ -30,7 +30,7 @@ namespace selvanix
             if (this.IsActive())
                 return;
 
-            var tag1 = new Header { Context = EmberFilterField.cnt, Encoding = EmberElementType.EndOfContent };
+            var tag1 = new Header { Context = BerTagClass.ContextSpecific, Encoding = EmberElementType.EndOfContent };
 
             // Only a Slot1 decode raises ValueChanged. Listeners read Slot1 as the element's name,
             // so changes to the other slots go unannounced.
@@ -41,14 +41,14 @@ namespace selvanix
                 return;
             }
 
-            var tag2 = new Header { Context = EmberFilterField.cnt, Encoding = EmberElementType.Boolean };
+            var tag2 = new Header { Context = BerTagClass.ContextSpecific, Encoding = EmberElementType.Boolean };
             if (BerCodec.TagsEqual(state.GetReader(), tag2))
             {
                 this.DecodeValue(ref Slot2, state.GetMode(), state);
                 return;
             }
 
-            var tag3 = new Header { Context = EmberFilterField.cnt, Encoding = EmberElementType.Integer };
+            var tag3 = new Header { Context = BerTagClass.ContextSpecific, Encoding = EmberElementType.Integer };
 
             // Integer goes to Slot4 and BitString to Slot3. That order differs from
             // MultiChannelSelector, so consumers must read the slots this class uses.
@@ -58,14 +58,14 @@ namespace selvanix
                 return;
             }
 
-            var tag4 = new Header { Context = EmberFilterField.cnt, Encoding = EmberElementType.BitString };
+            var tag4 = new Header { Context = BerTagClass.ContextSpecific, Encoding = EmberElementType.BitString };
             if (BerCodec.TagsEqual(state.GetReader(), tag4))
             {
                 this.DecodeValue(ref Slot3, state.GetMode(), state);
                 return;
             }
 
-            var tag5 = new Header { Context = EmberFilterField.cnt, Encoding = EmberElementType.OctetString };
+            var tag5 = new Header { Context = BerTagClass.ContextSpecific, Encoding = EmberElementType.OctetString };
 
             if (BerCodec.TagsEqual(state.GetReader(), tag5))
             {

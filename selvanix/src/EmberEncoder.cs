@@ -537,7 +537,7 @@ namespace selvanix
             byte[] children = this.EncodeChildren(request);
             Header header = new Header
             {
-                Context = EmberFilterField.Context,
+                Context = BerTagClass.ContextSpecific,
                 Encoding = EmberElementType.EndOfContent
             };
 
@@ -546,7 +546,7 @@ namespace selvanix
             result.AddRange(BerCodec.EncodeRelativeOid(header, request.GetPath().GetOidValue()));
             result.AddRange(BerCodec.EncodeIndefinite(new Header
             {
-                Context = EmberFilterField.Context,
+                Context = BerTagClass.ContextSpecific,
                 Encoding = EmberElementType.Integer
             }, EmberElementType.ElementCollection));
 
@@ -565,7 +565,7 @@ namespace selvanix
             this.closeCollections = true;
             Header header = new Header
             {
-                Context = EmberFilterField.Context,
+                Context = BerTagClass.ContextSpecific,
                 Encoding = EmberElementType.EndOfContent
             };
 
@@ -574,7 +574,7 @@ namespace selvanix
             result.AddRange(BerCodec.EncodeRelativeOid(header, parameter.GetPath().GetOidValue()));
             result.AddRange(BerCodec.EncodeSequenceTag(new Header
             {
-                Context = EmberFilterField.Context,
+                Context = BerTagClass.ContextSpecific,
                 Encoding = EmberElementType.Null
             }));
 
@@ -588,7 +588,7 @@ namespace selvanix
             byte[] parameter = this.EncodeParameter(request);
             Header header = new Header
             {
-                Context = EmberFilterField.Context,
+                Context = BerTagClass.ContextSpecific,
                 Encoding = EmberElementType.EndOfContent
             };
 
@@ -597,7 +597,7 @@ namespace selvanix
             result.AddRange(BerCodec.EncodeRelativeOid(header, request.GetPath().GetOidValue()));
             result.AddRange(BerCodec.EncodeSequenceTag(new Header
             {
-                Context = EmberFilterField.Context,
+                Context = BerTagClass.ContextSpecific,
                 Encoding = EmberElementType.Null
             }));
 
@@ -609,7 +609,7 @@ namespace selvanix
         {
             Header header = new Header
             {
-                Context = EmberFilterField.Application,
+                Context = BerTagClass.Application,
                 Encoding = EmberElementType.EndOfContent
             };
 
@@ -637,7 +637,7 @@ namespace selvanix
             byte[] number = this.EncodeCommandNumber((int)command);
             Header header = new Header
             {
-                Context = EmberFilterField.Context,
+                Context = BerTagClass.ContextSpecific,
                 Encoding = EmberElementType.EndOfContent
             };
 
@@ -647,9 +647,9 @@ namespace selvanix
             if (command == InvocationElement.CommandType.Invoke)
             {
                 // The invocation, [2], carries a new id and an empty argument tuple, [1].
-                result.AddRange(BerCodec.EncodeIndefinite(new Header { Context = EmberFilterField.Context, Encoding = EmberElementType.Integer }, EmberElementType.Invocation));
+                result.AddRange(BerCodec.EncodeIndefinite(new Header { Context = BerTagClass.ContextSpecific, Encoding = EmberElementType.Integer }, EmberElementType.Invocation));
                 result.AddRange(BerCodec.EncodeInteger(header, ++invocationCount));
-                result.AddRange(BerCodec.EncodeSequenceTag(new Header { Context = EmberFilterField.Context, Encoding = EmberElementType.Boolean }));
+                result.AddRange(BerCodec.EncodeSequenceTag(new Header { Context = BerTagClass.ContextSpecific, Encoding = EmberElementType.Boolean }));
                 result.AddRange(BerCodec.GetEndMarker());
                 result.AddRange(BerCodec.GetEndMarker());
             }
@@ -666,7 +666,7 @@ namespace selvanix
             int size = BerCodec.CountLengthBytes(number);
             Header outerHeader = new Header
             {
-                Context = EmberFilterField.Context
+                Context = BerTagClass.ContextSpecific
             };
 
             byte[] outerTag = BerCodec.EncodeTagHeader(outerHeader, true);
@@ -694,7 +694,7 @@ namespace selvanix
             this.closeCollections = true;
             Header header = new Header
             {
-                Context = EmberFilterField.Context,
+                Context = BerTagClass.ContextSpecific,
                 Encoding = EmberElementType.EndOfContent
             };
 
@@ -703,7 +703,7 @@ namespace selvanix
             result.AddRange(BerCodec.EncodeRelativeOid(header, path));
             result.AddRange(BerCodec.EncodeIndefinite(new Header
             {
-                Context = EmberFilterField.Context,
+                Context = BerTagClass.ContextSpecific,
                 Encoding = EmberElementType.Boolean
             }, EmberElementType.Set));
 
@@ -746,7 +746,7 @@ namespace selvanix
             byte[] children = this.EncodeChildren(response);
             Header header = new Header
             {
-                Context = EmberFilterField.Context,
+                Context = BerTagClass.ContextSpecific,
                 Encoding = EmberElementType.EndOfContent
             };
 
@@ -755,7 +755,7 @@ namespace selvanix
             result.AddRange(BerCodec.EncodeRelativeOid(header, response.GetPath().GetOidValue()));
             result.AddRange(BerCodec.EncodeIndefinite(new Header
             {
-                Context = EmberFilterField.Context,
+                Context = BerTagClass.ContextSpecific,
                 Encoding = EmberElementType.Integer
             }, EmberElementType.ElementCollection));
 
@@ -1248,7 +1248,7 @@ namespace selvanix
 
     internal sealed class Header
     {
-        public EmberFilterField Context;
+        public BerTagClass Context;
 
         public EmberElementType Encoding;
     }

@@ -102,7 +102,7 @@ namespace selvanix
             // tag 0, Boolean is tag 1, and so on.
             Header tag = new Header
             {
-                Context = EmberFilterField.ContextSpecific,
+                Context = BerTagClass.ContextSpecific,
                 Encoding = EmberElementType.EndOfContent
             };
             if (BerCodec.TagsEqual(header, tag))
@@ -114,7 +114,7 @@ namespace selvanix
                 header = state.GetReader();
                 tag = new Header
                 {
-                    Context = EmberFilterField.ContextSpecific,
+                    Context = BerTagClass.ContextSpecific,
                     Encoding = EmberElementType.Boolean
                 };
                 if (BerCodec.TagsEqual(header, tag))
@@ -297,7 +297,7 @@ namespace selvanix
             Header header = state.GetReader();
             Header tag = new Header
             {
-                Context = EmberFilterField.ContextSpecific,
+                Context = BerTagClass.ContextSpecific,
                 Encoding = EmberElementType.EndOfContent
             };
             if (BerCodec.TagsEqual(header, tag))
@@ -308,7 +308,7 @@ namespace selvanix
             header = state.GetReader();
             tag = new Header
             {
-                Context = EmberFilterField.ContextSpecific,
+                Context = BerTagClass.ContextSpecific,
                 Encoding = EmberElementType.Boolean
             };
             if (BerCodec.TagsEqual(header, tag))
@@ -321,7 +321,7 @@ namespace selvanix
             header = state.GetReader();
             tag = new Header
             {
-                Context = EmberFilterField.ContextSpecific,
+                Context = BerTagClass.ContextSpecific,
                 Encoding = EmberElementType.Integer
             };
             if (BerCodec.TagsEqual(header, tag))
@@ -332,7 +332,7 @@ namespace selvanix
             header = state.GetReader();
             tag = new Header
             {
-                Context = EmberFilterField.ContextSpecific,
+                Context = BerTagClass.ContextSpecific,
                 Encoding = EmberElementType.BitString
             };
             if (BerCodec.TagsEqual(header, tag))
@@ -393,7 +393,7 @@ namespace selvanix
             Header header = state.GetReader();
             Header tag = new Header
             {
-                Context = EmberFilterField.ContextSpecific,
+                Context = BerTagClass.ContextSpecific,
                 Encoding = EmberElementType.EndOfContent
             };
             // Each context tag number sets one field in turn: 0 sets the identifier, 1 the value,
@@ -406,7 +406,7 @@ namespace selvanix
             header = state.GetReader();
             tag = new Header
             {
-                Context = EmberFilterField.ContextSpecific,
+                Context = BerTagClass.ContextSpecific,
                 Encoding = EmberElementType.Boolean
             };
             if (BerCodec.TagsEqual(header, tag))
@@ -417,7 +417,7 @@ namespace selvanix
             header = state.GetReader();
             tag = new Header
             {
-                Context = EmberFilterField.ContextSpecific,
+                Context = BerTagClass.ContextSpecific,
                 Encoding = EmberElementType.Integer
             };
             if (BerCodec.TagsEqual(header, tag))
@@ -428,7 +428,7 @@ namespace selvanix
             header = state.GetReader();
             tag = new Header
             {
-                Context = EmberFilterField.ContextSpecific,
+                Context = BerTagClass.ContextSpecific,
                 Encoding = EmberElementType.BitString
             };
             if (BerCodec.TagsEqual(header, tag))
@@ -439,7 +439,7 @@ namespace selvanix
             header = state.GetReader();
             tag = new Header
             {
-                Context = EmberFilterField.ContextSpecific,
+                Context = BerTagClass.ContextSpecific,
                 Encoding = EmberElementType.OctetString
             };
             if (BerCodec.TagsEqual(header, tag))
@@ -450,7 +450,7 @@ namespace selvanix
             header = state.GetReader();
             tag = new Header
             {
-                Context = EmberFilterField.ContextSpecific,
+                Context = BerTagClass.ContextSpecific,
                 Encoding = EmberElementType.Null
             };
             if (BerCodec.TagsEqual(header, tag))
@@ -461,7 +461,7 @@ namespace selvanix
             header = state.GetReader();
             tag = new Header
             {
-                Context = EmberFilterField.ContextSpecific,
+                Context = BerTagClass.ContextSpecific,
                 Encoding = EmberElementType.ObjectIdentifier
             };
             if (BerCodec.TagsEqual(header, tag))
@@ -472,7 +472,7 @@ namespace selvanix
             header = state.GetReader();
             tag = new Header
             {
-                Context = EmberFilterField.ContextSpecific,
+                Context = BerTagClass.ContextSpecific,
                 Encoding = EmberElementType.ObjectDescriptor
             };
             if (BerCodec.TagsEqual(header, tag))
@@ -483,7 +483,7 @@ namespace selvanix
             header = state.GetReader();
             tag = new Header
             {
-                Context = EmberFilterField.ContextSpecific,
+                Context = BerTagClass.ContextSpecific,
                 Encoding = EmberElementType.External
             };
             if (BerCodec.TagsEqual(header, tag))
@@ -494,7 +494,7 @@ namespace selvanix
             header = state.GetReader();
             tag = new Header
             {
-                Context = EmberFilterField.ContextSpecific,
+                Context = BerTagClass.ContextSpecific,
                 Encoding = EmberElementType.Real
             };
             if (BerCodec.TagsEqual(header, tag))
@@ -505,7 +505,7 @@ namespace selvanix
             header = state.GetReader();
             tag = new Header
             {
-                Context = EmberFilterField.ContextSpecific,
+                Context = BerTagClass.ContextSpecific,
                 Encoding = EmberElementType.EmbeddedPdv
             };
             if (BerCodec.TagsEqual(header, tag))
@@ -523,7 +523,7 @@ namespace selvanix
             Header header = state.GetReader();
             Header tag = new Header
             {
-                Context = EmberFilterField.ContextSpecific,
+                Context = BerTagClass.ContextSpecific,
                 Encoding = EmberElementType.Enumerated
             };
             if (BerCodec.TagsEqual(header, tag))

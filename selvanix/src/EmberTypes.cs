@@ -60,16 +60,14 @@ namespace selvanix
     }
 
     /// <summary>
-    /// BER tag class bits of an identifier octet: context-specific 0x80, application 0x40.
+    /// BER tag class bits of an identifier octet: universal 0, application 0x40, context-specific
+    /// 0x80.
     /// </summary>
-    internal enum EmberFilterField
+    internal enum BerTagClass
     {
-        Primitive = 0,
-        Constructed = 0x40,
+        Universal = 0,
         Application = 0x40,
-        Context = 0x80,
-        ContextSpecific = 0x80,
-        cnt = 0x80
+        ContextSpecific = 0x80
     }
 
     /// <summary>

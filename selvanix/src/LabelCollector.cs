@@ -23,7 +23,7 @@ namespace selvanix
 
         public override void ProcessMessage(FrameState state)
         {
-            var header = new Header { Context = EmberFilterField.cnt, Encoding = EmberElementType.EndOfContent };
+            var header = new Header { Context = BerTagClass.ContextSpecific, Encoding = EmberElementType.EndOfContent };
             // Each matching tag adds an entry. Duplicates and earlier frames are kept, because the
             // list is never cleared.
             if (BerCodec.TagsEqual(state.GetReader(), header))

@@ -47,7 +47,7 @@ namespace selvanix
             if (this.IsActive())
                 return;
 
-            var tag1 = new Header { Context = EmberFilterField.cnt, Encoding = EmberElementType.EndOfContent };
+            var tag1 = new Header { Context = BerTagClass.ContextSpecific, Encoding = EmberElementType.EndOfContent };
 
             // Slot1 is the only slot that notifies. RouteResponse relies on that to take its name
             // from Slot1.
@@ -58,7 +58,7 @@ namespace selvanix
                 return;
             }
 
-            var tag2 = new Header { Context = EmberFilterField.cnt, Encoding = EmberElementType.Boolean };
+            var tag2 = new Header { Context = BerTagClass.ContextSpecific, Encoding = EmberElementType.Boolean };
 
             if (BerCodec.TagsEqual(state.GetReader(), tag2))
             {
@@ -66,7 +66,7 @@ namespace selvanix
                 return;
             }
 
-            var tag3 = new Header { Context = EmberFilterField.cnt, Encoding = EmberElementType.Integer };
+            var tag3 = new Header { Context = BerTagClass.ContextSpecific, Encoding = EmberElementType.Integer };
 
             // Here Integer fills Slot3, unlike ChannelSelector, where it fills Slot4.
             if (BerCodec.TagsEqual(state.GetReader(), tag3))
@@ -75,7 +75,7 @@ namespace selvanix
                 return;
             }
 
-            var tag4 = new Header { Context = EmberFilterField.cnt, Encoding = EmberElementType.BitString };
+            var tag4 = new Header { Context = BerTagClass.ContextSpecific, Encoding = EmberElementType.BitString };
 
             if (BerCodec.TagsEqual(state.GetReader(), tag4))
             {
@@ -83,7 +83,7 @@ namespace selvanix
                 return;
             }
 
-            var tag5 = new Header { Context = EmberFilterField.cnt, Encoding = EmberElementType.OctetString };
+            var tag5 = new Header { Context = BerTagClass.ContextSpecific, Encoding = EmberElementType.OctetString };
 
             if (BerCodec.TagsEqual(state.GetReader(), tag5))
             {
@@ -91,7 +91,7 @@ namespace selvanix
                 return;
             }
 
-            var tag6 = new Header { Context = EmberFilterField.cnt, Encoding = EmberElementType.Null };
+            var tag6 = new Header { Context = BerTagClass.ContextSpecific, Encoding = EmberElementType.Null };
 
             if (BerCodec.TagsEqual(state.GetReader(), tag6))
             {
@@ -99,7 +99,7 @@ namespace selvanix
                 return;
             }
 
-            var tag7 = new Header { Context = EmberFilterField.cnt, Encoding = EmberElementType.ObjectIdentifier };
+            var tag7 = new Header { Context = BerTagClass.ContextSpecific, Encoding = EmberElementType.ObjectIdentifier };
 
             if (BerCodec.TagsEqual(state.GetReader(), tag7))
             {
@@ -107,7 +107,7 @@ namespace selvanix
                 return;
             }
 
-            var tag8 = new Header { Context = EmberFilterField.cnt, Encoding = EmberElementType.ObjectDescriptor };
+            var tag8 = new Header { Context = BerTagClass.ContextSpecific, Encoding = EmberElementType.ObjectDescriptor };
 
             if (BerCodec.TagsEqual(state.GetReader(), tag8))
             {
@@ -115,7 +115,7 @@ namespace selvanix
                 return;
             }
 
-            var tag9 = new Header { Context = EmberFilterField.cnt, Encoding = EmberElementType.External };
+            var tag9 = new Header { Context = BerTagClass.ContextSpecific, Encoding = EmberElementType.External };
 
             if (BerCodec.TagsEqual(state.GetReader(), tag9))
             {
@@ -123,7 +123,7 @@ namespace selvanix
                 return;
             }
 
-            var tag10 = new Header { Context = EmberFilterField.cnt, Encoding = EmberElementType.Real };
+            var tag10 = new Header { Context = BerTagClass.ContextSpecific, Encoding = EmberElementType.Real };
 
             if (BerCodec.TagsEqual(state.GetReader(), tag10))
             {
@@ -131,7 +131,7 @@ namespace selvanix
                 return;
             }
 
-            var tag11 = new Header { Context = EmberFilterField.cnt, Encoding = EmberElementType.Enumerated };
+            var tag11 = new Header { Context = BerTagClass.ContextSpecific, Encoding = EmberElementType.Enumerated };
 
             if (BerCodec.TagsEqual(state.GetReader(), tag11))
             {
@@ -139,7 +139,7 @@ namespace selvanix
                 return;
             }
 
-            var tag12 = new Header { Context = EmberFilterField.cnt, Encoding = EmberElementType.EmbeddedPdv };
+            var tag12 = new Header { Context = BerTagClass.ContextSpecific, Encoding = EmberElementType.EmbeddedPdv };
 
             if (BerCodec.TagsEqual(state.GetReader(), tag12))
             {
@@ -147,7 +147,7 @@ namespace selvanix
                 return;
             }
 
-            var tag13 = new Header { Context = EmberFilterField.cnt, Encoding = EmberElementType.Utf8String };
+            var tag13 = new Header { Context = BerTagClass.ContextSpecific, Encoding = EmberElementType.Utf8String };
 
             if (BerCodec.TagsEqual(state.GetReader(), tag13))
             {
@@ -155,7 +155,7 @@ namespace selvanix
                 return;
             }
 
-            var tag14 = new Header { Context = EmberFilterField.cnt, Encoding = EmberElementType.RelativeOid };
+            var tag14 = new Header { Context = BerTagClass.ContextSpecific, Encoding = EmberElementType.RelativeOid };
 
             if (BerCodec.TagsEqual(state.GetReader(), tag14))
             {
@@ -163,7 +163,7 @@ namespace selvanix
                 return;
             }
 
-            var tag15 = new Header { Context = EmberFilterField.cnt, Encoding = EmberElementType.Time };
+            var tag15 = new Header { Context = BerTagClass.ContextSpecific, Encoding = EmberElementType.Time };
 
             if (BerCodec.TagsEqual(state.GetReader(), tag15))
             {
@@ -171,7 +171,7 @@ namespace selvanix
                 return;
             }
 
-            var tag16 = new Header { Context = EmberFilterField.cnt, Encoding = EmberElementType.Reserved };
+            var tag16 = new Header { Context = BerTagClass.ContextSpecific, Encoding = EmberElementType.Reserved };
 
             if (BerCodec.TagsEqual(state.GetReader(), tag16))
             {
@@ -179,7 +179,7 @@ namespace selvanix
                 return;
             }
 
-            var tag17 = new Header { Context = EmberFilterField.cnt, Encoding = EmberElementType.Sequence };
+            var tag17 = new Header { Context = BerTagClass.ContextSpecific, Encoding = EmberElementType.Sequence };
 
             if (BerCodec.TagsEqual(state.GetReader(), tag17))
             {
@@ -187,7 +187,7 @@ namespace selvanix
                 return;
             }
 
-            var tag18 = new Header { Context = EmberFilterField.cnt, Encoding = EmberElementType.Set };
+            var tag18 = new Header { Context = BerTagClass.ContextSpecific, Encoding = EmberElementType.Set };
 
             if (BerCodec.TagsEqual(state.GetReader(), tag18))
             {

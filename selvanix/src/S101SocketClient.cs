@@ -368,7 +368,7 @@ namespace selvanix
         {
             // Context tag 2, Integer's number, is the parameter's value field; the value's own
             // type tag, Integer, UTF8String or Real, is written inside it.
-            var header = new Header {Context = EmberFilterField.cnt, Encoding = EmberElementType.Integer};
+            var header = new Header {Context = BerTagClass.ContextSpecific, Encoding = EmberElementType.Integer};
             var encoder = new EmberEncoder();
             byte[] data = encoder.EncodeSetValue(path, header, value);
             this.Send(data);

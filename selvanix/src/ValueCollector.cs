@@ -30,7 +30,7 @@ namespace selvanix
         {
             var header = new Header
             {
-                Context = EmberFilterField.cnt,
+                Context = BerTagClass.ContextSpecific,
                 Encoding = EmberElementType.EndOfContent
             };
             // Only a context tag of EndOfContent counts. Any other tag is ignored without error,

@@ -12,7 +12,7 @@ namespace Selvanix.Tests
     /// </summary>
     public class CodecTests
     {
-        static readonly Header ValueHeader = new Header { Context = EmberFilterField.cnt, Encoding = EmberElementType.Integer };
+        static readonly Header ValueHeader = new Header { Context = BerTagClass.ContextSpecific, Encoding = EmberElementType.Integer };
 
         [Fact]
         public void RealsEncodeAndDecodeAsEmberPlusWritesThem()

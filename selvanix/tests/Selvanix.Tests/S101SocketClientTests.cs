@@ -52,7 +52,7 @@ namespace Selvanix.Tests
 
         static byte[] Frame(string text)
         {
-            var header = new Header { Context = EmberFilterField.cnt, Encoding = EmberElementType.Integer };
+            var header = new Header { Context = BerTagClass.ContextSpecific, Encoding = EmberElementType.Integer };
             return FrameCodec.EncodeFrame(new EmberEncoder().EncodeSetValue(new[] { 1, 2 }, header, new StringValue(text)));
         }
     }
