@@ -560,9 +560,9 @@ namespace selvanix
                 else
                 {
                     Header identifier = BerCodec.ParseIdentifier(value);
-                    // The constructed bit of the inner tag decides completion. A constructed inner
-                    // tag has no primitive value bytes to wait for.
-                    state.SetComplete((((byte)identifier.Context & BerCodec.constructedFlag) != 0) ? true : false);
+                    // The constructed bit of the inner tag is kept. A constructed inner tag has no
+                    // primitive value bytes to wait for.
+                    state.SetConstructed(((byte)identifier.Context & BerCodec.constructedFlag) != 0);
                     state.SetMode(BerCodec.GetElementType(identifier));
 
                     if (((int)state.GetMode() & 32768) == 32768)
@@ -570,9 +570,9 @@ namespace selvanix
                         // Value is constructed
                         encoder.DecodeTag(state.GetMode());
                     }
-                    else if (state.IsComplete())
+                    else if (state.IsConstructed())
                     {
-                        encoder.ApplyValue(state.GetMode(), state.IsComplete());
+                        encoder.ApplyValue(state.GetMode(), state.IsConstructed());
                     }
                 }
                 state.Reset(FrameState.ReaderState.Length);
@@ -618,22 +618,23 @@ namespace selvanix
 
         /// <summary>
         /// Length state. The first octet fixes how many octets follow, at most 5 in total. The
-        /// collected length goes to Kind for the outer tag and to Index for the inner one.
+        /// collected length goes to OuterLength for the outer tag and to ValueLength for the inner
+        /// one.
         /// </summary>
         private static bool DecodeLengthByte(byte value, ref FrameState state, EmberEncoder encoder)
         {
-            if (state.GetDepth() == 0)
+            if (state.GetFieldLength() == 0)
             {
                 if ((value & 128) != 0)
                 {
-                    state.SetDepth((value & 127) + 1);
-                    BerCodec.lengthOctets = new byte[state.GetDepth()];
+                    state.SetFieldLength((value & 127) + 1);
+                    BerCodec.lengthOctets = new byte[state.GetFieldLength()];
                 }
                 else
                 {
-                    state.SetDepth(1);
+                    state.SetFieldLength(1);
                 }
-                if (state.GetDepth() > 5)
+                if (state.GetFieldLength() > 5)
                 {
                     string message = "Number of length octets out of bounds";
                     Console.WriteLine(message);
@@ -642,62 +643,62 @@ namespace selvanix
                 }
             }
 
-            if (state.GetDepth() > 1)
+            if (state.GetFieldLength() > 1)
                 BerCodec.lengthOctets[state.GetPosition()] = value;
             state.SetPosition(state.GetPosition() + 1);
             bool result;
-            if (state.GetPosition() == state.GetDepth())
+            if (state.GetPosition() == state.GetFieldLength())
             {
                 if (state.GetMode() == 0)
                 {
-                    if (state.GetDepth() > 1)
+                    if (state.GetFieldLength() > 1)
                     {
-                        for (int i = 1; i <= state.GetDepth() - 1; i++)
+                        for (int i = 1; i <= state.GetFieldLength() - 1; i++)
                         {
-                            state.SetKind(state.GetKind() << 8 | BerCodec.lengthOctets[i]);
+                            state.SetOuterLength(state.GetOuterLength() << 8 | BerCodec.lengthOctets[i]);
                         }
                     }
                     else
                     {
-                        state.SetKind(BerCodec.DecodeLengthOctet(value));
+                        state.SetOuterLength(BerCodec.DecodeLengthOctet(value));
                     }
                     state.Reset(FrameState.ReaderState.Tag);
                 }
                 else
                 {
-                    if (state.GetDepth() > 1)
+                    if (state.GetFieldLength() > 1)
                     {
-                        for (int j = 1; j <= state.GetDepth() - 1; j++)
+                        for (int j = 1; j <= state.GetFieldLength() - 1; j++)
                         {
-                            state.SetIndex(state.GetIndex() << 8 | BerCodec.lengthOctets[j]);
+                            state.SetValueLength(state.GetValueLength() << 8 | BerCodec.lengthOctets[j]);
                         }
                     }
                     else
                     {
-                        state.SetIndex(BerCodec.DecodeLengthOctet(value));
+                        state.SetValueLength(BerCodec.DecodeLengthOctet(value));
                     }
                     // A zero-length inner value is reported as done at once, with no Value state:
                     // a primitive one is applied empty.
-                    bool flag = state.GetIndex() == 0;
-                    if (flag && !state.IsComplete())
+                    bool flag = state.GetValueLength() == 0;
+                    if (flag && !state.IsConstructed())
                     {
                         state.SetBuffer(new byte[0]);
                         encoder.ApplyValue(state.GetMode(), false);
-                        state.SetComplete(true);
+                        state.SetConstructed(true);
                     }
-                    if (state.IsComplete())
+                    if (state.IsConstructed())
                     {
                         state.Reset(FrameState.ReaderState.Tag);
                         state.GetReader().Context = 0;
                         state.GetReader().Encoding = 0;
-                        state.SetIndex(0);
+                        state.SetValueLength(0);
                         state.SetMode(0);
-                        state.SetComplete(false);
-                        state.SetKind(0);
+                        state.SetConstructed(false);
+                        state.SetOuterLength(0);
                         result = flag;
                         return result;
                     }
-                    if (state.GetIndex() != 0)
+                    if (state.GetValueLength() != 0)
                     {
                         state.Reset(FrameState.ReaderState.Value);
                     }
@@ -735,39 +736,39 @@ namespace selvanix
         {
             if (state.GetPosition() == 0)
             {
-                var source = state.GetHeader();
+                var source = state.GetData();
                 // Rejects a negative declared length or one that runs past the end of the frame
                 // buffer before any bytes are copied.
-                if (state.GetIndex() < 0 || source == null || state.GetTag() < 0 || state.GetIndex() > source.Length - state.GetTag())
+                if (state.GetValueLength() < 0 || source == null || state.GetDataIndex() < 0 || state.GetValueLength() > source.Length - state.GetDataIndex())
                 {
                     Console.WriteLine("Value length out of bounds");
                     state.Reset(FrameState.ReaderState.EndOfContents);
                     return false;
                 }
-                state.SetDepth(state.GetIndex());
-                state.SetBuffer(new byte[state.GetDepth()]);
-                state.SetOffset(state.GetTag());
+                state.SetFieldLength(state.GetValueLength());
+                state.SetBuffer(new byte[state.GetFieldLength()]);
+                state.SetOffset(state.GetDataIndex());
             }
             state.SetPosition(state.GetPosition() + 1);
             bool result;
-            if (state.GetPosition() == state.GetDepth())
+            if (state.GetPosition() == state.GetFieldLength())
             {
-                if (state.GetDepth() != state.GetIndex())
+                if (state.GetFieldLength() != state.GetValueLength())
                 {
                     result = false;
                     return result;
                 }
                 // Copies straight from the frame at the recorded start offset rather than
                 // collecting bytes one by one.
-                System.Array.Copy(state.GetHeader(), state.GetOffset(), state.GetBuffer(), 0, state.GetDepth());
-                encoder.ApplyValue(state.GetMode(), state.IsComplete());
+                System.Array.Copy(state.GetData(), state.GetOffset(), state.GetBuffer(), 0, state.GetFieldLength());
+                encoder.ApplyValue(state.GetMode(), state.IsConstructed());
                 state.Reset(FrameState.ReaderState.Tag);
                 state.GetReader().Context = 0;
                 state.GetReader().Encoding = 0;
-                state.SetIndex(0);
+                state.SetValueLength(0);
                 state.SetMode(0);
-                state.SetComplete(false);
-                state.SetKind(0);
+                state.SetConstructed(false);
+                state.SetOuterLength(0);
                 result = true;
                 return result;
             }
@@ -787,7 +788,7 @@ namespace selvanix
             state.Reset(FrameState.ReaderState.Tag);
             for (int i = 0; i < data.Length; i++)
             {
-                state.SetTag(i);
+                state.SetDataIndex(i);
                 BerCodec.DispatchByte(state.GetState(), data[i], ref state, encoder);
             }
         }

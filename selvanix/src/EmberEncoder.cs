@@ -11,17 +11,17 @@ namespace selvanix
 
         private int offset;
 
-        private byte[] header;
+        private byte[] data;
 
         private int position;
 
-        private int tag;
+        private int dataIndex;
 
-        private int depth;
+        private int fieldLength;
 
-        private int kind;
+        private int outerLength;
 
-        private int index;
+        private int valueLength;
 
         private ReaderState state;
 
@@ -29,7 +29,7 @@ namespace selvanix
 
         private EmberElementType mode;
 
-        private bool complete;
+        private bool constructed;
 
         public byte[] GetBuffer()
         {
@@ -51,14 +51,14 @@ namespace selvanix
             this.offset = value;
         }
 
-        public byte[] GetHeader()
+        public byte[] GetData()
         {
-            return this.header;
+            return this.data;
         }
 
-        public void SetHeader(byte[] value)
+        public void SetData(byte[] value)
         {
-            this.header = value;
+            this.data = value;
         }
 
         public int GetPosition()
@@ -71,44 +71,44 @@ namespace selvanix
             this.position = value;
         }
 
-        public int GetTag()
+        public int GetDataIndex()
         {
-            return this.tag;
+            return this.dataIndex;
         }
 
-        public void SetTag(int value)
+        public void SetDataIndex(int value)
         {
-            this.tag = value;
+            this.dataIndex = value;
         }
 
-        public int GetDepth()
+        public int GetFieldLength()
         {
-            return this.depth;
+            return this.fieldLength;
         }
 
-        public void SetDepth(int value)
+        public void SetFieldLength(int value)
         {
-            this.depth = value;
+            this.fieldLength = value;
         }
 
-        public int GetKind()
+        public int GetOuterLength()
         {
-            return this.kind;
+            return this.outerLength;
         }
 
-        public void SetKind(int value)
+        public void SetOuterLength(int value)
         {
-            this.kind = value;
+            this.outerLength = value;
         }
 
-        public int GetIndex()
+        public int GetValueLength()
         {
-            return this.index;
+            return this.valueLength;
         }
 
-        public void SetIndex(int value)
+        public void SetValueLength(int value)
         {
-            this.index = value;
+            this.valueLength = value;
         }
 
         public ReaderState GetState()
@@ -141,25 +141,25 @@ namespace selvanix
             this.mode = value;
         }
 
-        public bool IsComplete()
+        public bool IsConstructed()
         {
-            return this.complete;
+            return this.constructed;
         }
 
-        public void SetComplete(bool value)
+        public void SetConstructed(bool value)
         {
-            this.complete = value;
+            this.constructed = value;
         }
 
         /// <summary>
-        /// Clears position and depth for a new read. Offset, buffer and the completion flag are
-        /// kept.
+        /// Clears position and field length for a new read. Offset, buffer and the constructed
+        /// flag are kept.
         /// </summary>
         public void Reset(ReaderState value)
         {
             this.SetState(value);
             this.SetPosition(0);
-            this.SetDepth(0);
+            this.SetFieldLength(0);
         }
     }
 
@@ -798,9 +798,9 @@ namespace selvanix
 
                     byte[] header = new byte[headerLength];
                     // The body after the header is what gets decoded. It is stored as the
-                    // FrameState header buffer and handed to BerCodec.
-                    this.frameState.SetHeader(new byte[data.Length - headerLength]);
-                    Array.Copy(data, headerLength, this.frameState.GetHeader(), 0, this.frameState.GetHeader().Length);
+                    // FrameState's data and handed to BerCodec.
+                    this.frameState.SetData(new byte[data.Length - headerLength]);
+                    Array.Copy(data, headerLength, this.frameState.GetData(), 0, this.frameState.GetData().Length);
                     header[0] = data[0];
                     header[1] = data[1];
                     header[2] = data[2];
@@ -812,7 +812,7 @@ namespace selvanix
                     header[8] = data[8];
                     // frameState is passed by ref, so DecodeAll may replace the instance this
                     // encoder holds.
-                    BerCodec.DecodeAll(this.frameState.GetHeader(), ref this.frameState, this);
+                    BerCodec.DecodeAll(this.frameState.GetData(), ref this.frameState, this);
                     break;
                 case 1:
                 case 2:
@@ -822,12 +822,12 @@ namespace selvanix
 
         public void ApplyValue(EmberElementType tag, bool constructed)
         {
-            // Decoded values are routed by the element most recently opened by DecodeTag. Complete
-            // frames go to the per-kind handlers. Otherwise the first RelativeOid fixes the
+            // Decoded values are routed by the element most recently opened by DecodeTag.
+            // Constructed values go to the per-kind handlers. Otherwise the first RelativeOid fixes the
             // element's path, and later values go to the active child reader.
             if (this.currentElement is RootRequest)
             {
-                if (this.frameState.IsComplete())
+                if (this.frameState.IsConstructed())
                 {
                     this.HandleRootElement(tag);
                 }
@@ -855,7 +855,7 @@ namespace selvanix
                 switch (kind)
                 {
                     case EmberElementKind.QualifiedParameter:
-                        if (this.frameState.IsComplete())
+                        if (this.frameState.IsConstructed())
                         {
                             this.HandleRouteResponseElement(tag);
                         }
@@ -876,7 +876,7 @@ namespace selvanix
                         break;
                     case EmberElementKind.QualifiedNode:
                     case EmberElementKind.QualifiedFunction:
-                        if (this.frameState.IsComplete())
+                        if (this.frameState.IsConstructed())
                         {
                             this.HandleRouteElement(this.currentElement.Kind, tag);
                         }
