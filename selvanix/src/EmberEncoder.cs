@@ -409,11 +409,11 @@ namespace selvanix
 
         private FrameState frameState;
 
-        private MultiChannelSelector multiSelector;
+        private ParameterContents multiSelector;
 
         private EmberNode currentNode;
 
-        private ChannelSelector currentChannel;
+        private NodeContents currentChannel;
 
         private Element currentElement;
 
@@ -436,7 +436,7 @@ namespace selvanix
         public TypedValue FindNodeByPath(int[] path)
         {
             // Every root child is cast to Element to read its path. The first match whose value
-            // node is a MultiChannelSelector returns Slot3. Returns null when no child matches,
+            // node is a ParameterContents returns Slot3. Returns null when no child matches,
             // and for a frame without a root collection, such as a keep-alive.
             if (this.rootCollection == null)
                 return null;
@@ -447,9 +447,9 @@ namespace selvanix
                     continue;
                 }
 
-                if (container.GetContents() != null && container.GetContents() is MultiChannelSelector)
+                if (container.GetContents() != null && container.GetContents() is ParameterContents)
                 {
-                    return (container.GetContents() as MultiChannelSelector).Slot3;
+                    return (container.GetContents() as ParameterContents).Slot3;
                 }
             }
 
@@ -504,10 +504,10 @@ namespace selvanix
                         break;
                     case EmberElementKind.QualifiedNode:
                     case EmberElementKind.QualifiedFunction:
-                        encoded = this.EncodeRouteRequest(child as RouteRequest);
+                        encoded = this.EncodeQualifiedNode(child as QualifiedNodeElement);
                         break;
                     case EmberElementKind.QualifiedParameter:
-                        encoded = this.EncodeRouteResponse(child as RouteResponse);
+                        encoded = this.EncodeQualifiedParameter(child as QualifiedParameterElement);
                         break;
                     default:
                         // Only Command, QualifiedNode, QualifiedFunction and QualifiedParameter
@@ -528,7 +528,7 @@ namespace selvanix
             return result;
         }
 
-        internal byte[] EncodeRouteRequest(RouteRequest request)
+        internal byte[] EncodeQualifiedNode(QualifiedNodeElement request)
         {
             // Set before encoding the children because the outer qualified element and its
             // collection are left open here. WrapRoot later emits their closing markers. A nested
@@ -582,7 +582,7 @@ namespace selvanix
             return result.ToArray();
         }
 
-        internal byte[] EncodeRootRequest(RootRequest request)
+        internal byte[] EncodeQualifiedMatrix(QualifiedMatrixElement request)
         {
             this.closeCollections = true;
             byte[] parameter = this.EncodeParameter(request);
@@ -740,7 +740,7 @@ namespace selvanix
             return frame;
         }
 
-        internal byte[] EncodeRouteResponse(RouteResponse response)
+        internal byte[] EncodeQualifiedParameter(QualifiedParameterElement response)
         {
             this.closeCollections = true;
             byte[] children = this.EncodeChildren(response);
@@ -825,11 +825,11 @@ namespace selvanix
             // Decoded values are routed by the element most recently opened by DecodeTag.
             // Constructed values go to the per-kind handlers. Otherwise the first RelativeOid fixes the
             // element's path, and later values go to the active child reader.
-            if (this.currentElement is RootRequest)
+            if (this.currentElement is QualifiedMatrixElement)
             {
                 if (this.frameState.IsConstructed())
                 {
-                    this.HandleRootElement(tag);
+                    this.HandleMatrixElement(tag);
                 }
                 else
                 {
@@ -845,7 +845,7 @@ namespace selvanix
                         // The decoded path is stored as both the path and the parent path. The
                         // handlers later overwrite the parent path with the path's parent.
                         this.currentElement.GetPath().SetOidValue(BerCodec.DecodeRelativeOid(this.frameState.GetBuffer()));
-                        (this.currentElement as RootRequest).GetParentPath().SetOidValue(BerCodec.DecodeRelativeOid(this.frameState.GetBuffer()));
+                        (this.currentElement as QualifiedMatrixElement).GetParentPath().SetOidValue(BerCodec.DecodeRelativeOid(this.frameState.GetBuffer()));
                     }
                 }
             }
@@ -857,7 +857,7 @@ namespace selvanix
                     case EmberElementKind.QualifiedParameter:
                         if (this.frameState.IsConstructed())
                         {
-                            this.HandleRouteResponseElement(tag);
+                            this.HandleParameterElement(tag);
                         }
                         else
                         {
@@ -869,7 +869,7 @@ namespace selvanix
                             {
                                 this.currentElement.GetPath().SetValueType(EmberElementType.RelativeOid);
                                 this.currentElement.GetPath().SetOidValue(BerCodec.DecodeRelativeOid(this.frameState.GetBuffer()));
-                                (this.currentElement as RouteResponse).GetParentPath().SetOidValue(BerCodec.DecodeRelativeOid(this.frameState.GetBuffer()));
+                                (this.currentElement as QualifiedParameterElement).GetParentPath().SetOidValue(BerCodec.DecodeRelativeOid(this.frameState.GetBuffer()));
                             }
                         }
 
@@ -878,7 +878,7 @@ namespace selvanix
                     case EmberElementKind.QualifiedFunction:
                         if (this.frameState.IsConstructed())
                         {
-                            this.HandleRouteElement(this.currentElement.Kind, tag);
+                            this.HandleNodeElement(this.currentElement.Kind, tag);
                         }
                         else
                         {
@@ -890,7 +890,7 @@ namespace selvanix
                             {
                                 this.currentElement.GetPath().SetValueType(EmberElementType.RelativeOid);
                                 this.currentElement.GetPath().SetOidValue(BerCodec.DecodeRelativeOid(this.frameState.GetBuffer()));
-                                (this.currentElement as RouteRequest).GetParentPath().SetOidValue(BerCodec.DecodeRelativeOid(this.frameState.GetBuffer()));
+                                (this.currentElement as QualifiedNodeElement).GetParentPath().SetOidValue(BerCodec.DecodeRelativeOid(this.frameState.GetBuffer()));
                             }
                         }
 
@@ -899,14 +899,14 @@ namespace selvanix
             }
         }
 
-        private void HandleRouteElement(EmberElementKind kind, EmberElementType tag)
+        private void HandleNodeElement(EmberElementKind kind, EmberElementType tag)
         {
             int[] path = this.currentElement.GetPath().GetOidValue();
             // The parent path drops the last component, so {1,2,3} becomes {1,2}. An empty path
             // makes the array length -1 and throws.
             int[] parentPath = new int[path.Length - 1];
             Array.Copy(path, 0, parentPath, 0, path.Length - 1);
-            (this.currentElement as RouteRequest).GetParentPath().SetOidValue(parentPath);
+            (this.currentElement as QualifiedNodeElement).GetParentPath().SetOidValue(parentPath);
             // These encodings start a new child section, so the previously active channel is
             // deactivated before a new one may take over.
             if (this.frameState.GetReader().Encoding == EmberElementType.Boolean || this.frameState.GetReader().Encoding == EmberElementType.EndOfContent || this.frameState.GetReader().Encoding == EmberElementType.Integer)
@@ -922,8 +922,8 @@ namespace selvanix
                 // A Boolean-encoded context tag selects the element's own contents as the active
                 // channel. Any other encoding feeds the current channel, if there is one.
                 case EmberElementType.Boolean:
-                    (this.currentElement as RouteRequest).GetContents().SetElementType(tag);
-                    this.currentChannel = (ChannelSelector)(this.currentElement as RouteRequest).GetContents();
+                    (this.currentElement as QualifiedNodeElement).GetContents().SetElementType(tag);
+                    this.currentChannel = (NodeContents)(this.currentElement as QualifiedNodeElement).GetContents();
                     break;
                 default:
                     if (this.currentChannel != null)
@@ -935,12 +935,12 @@ namespace selvanix
             }
         }
 
-        private void HandleRootElement(EmberElementType tag)
+        private void HandleMatrixElement(EmberElementType tag)
         {
             int[] path = this.currentElement.GetPath().GetOidValue();
             int[] parentPath = new int[path.Length - 1];
             Array.Copy(path, 0, parentPath, 0, path.Length - 1);
-            (this.currentElement as RootRequest).GetParentPath().SetOidValue(parentPath);
+            (this.currentElement as QualifiedMatrixElement).GetParentPath().SetOidValue(parentPath);
             // Each of these encodings opens a fresh child reader. The old one is deactivated first
             // so that only one reader receives values.
             if (this.frameState.GetReader().Encoding == EmberElementType.Boolean || this.frameState.GetReader().Encoding == EmberElementType.BitString || this.frameState.GetReader().Encoding == EmberElementType.OctetString || this.frameState.GetReader().Encoding == EmberElementType.EndOfContent || this.frameState.GetReader().Encoding == EmberElementType.Null)
@@ -954,24 +954,24 @@ namespace selvanix
             switch (this.frameState.GetReader().Encoding)
             {
                 case EmberElementType.Boolean:
-                    (this.currentElement as RootRequest).GetParameterNode().SetElementType(tag);
-                    this.currentNode = (this.currentElement as RootRequest).GetParameterNode();
+                    (this.currentElement as QualifiedMatrixElement).GetParameterNode().SetElementType(tag);
+                    this.currentNode = (this.currentElement as QualifiedMatrixElement).GetParameterNode();
                     break;
                 case EmberElementType.BitString:
-                    (this.currentElement as RootRequest).SetQualifiedNode(new ValueCollector(tag));
-                    this.currentNode = (this.currentElement as RootRequest).GetQualifiedNode();
+                    (this.currentElement as QualifiedMatrixElement).SetQualifiedNode(new ValueCollector(tag));
+                    this.currentNode = (this.currentElement as QualifiedMatrixElement).GetQualifiedNode();
                     break;
                 case EmberElementType.OctetString:
-                    (this.currentElement as RootRequest).SetMatrixNode(new LabelCollector(tag));
-                    this.currentNode = (this.currentElement as RootRequest).GetMatrixNode();
+                    (this.currentElement as QualifiedMatrixElement).SetMatrixNode(new LabelCollector(tag));
+                    this.currentNode = (this.currentElement as QualifiedMatrixElement).GetMatrixNode();
                     break;
                 case EmberElementType.Null:
-                    (this.currentElement as RootRequest).SetSequenceNode(new EmberSequenceNode(tag));
-                    this.currentNode = (this.currentElement as RootRequest).GetSequenceNode();
+                    (this.currentElement as QualifiedMatrixElement).SetSequenceNode(new EmberSequenceNode(tag));
+                    this.currentNode = (this.currentElement as QualifiedMatrixElement).GetSequenceNode();
                     break;
                 case EmberElementType.EndOfContent:
-                    (this.currentElement as RootRequest).SetInvocationNode(new UnsupportedNode(tag));
-                    this.currentNode = (this.currentElement as RootRequest).GetInvocationNode();
+                    (this.currentElement as QualifiedMatrixElement).SetInvocationNode(new UnsupportedNode(tag));
+                    this.currentNode = (this.currentElement as QualifiedMatrixElement).GetInvocationNode();
                     break;
                 // Other encodings continue the active reader. Data arriving before any reader was
                 // opened is dropped.
@@ -985,14 +985,14 @@ namespace selvanix
             }
         }
 
-        private void HandleRouteResponseElement(EmberElementType tag)
+        private void HandleParameterElement(EmberElementType tag)
         {
             int[] path = this.currentElement.GetPath().GetOidValue();
             int[] parentPath = new int[path.Length - 1];
             Array.Copy(path, 0, parentPath, 0, path.Length - 1);
-            (this.currentElement as RouteResponse).GetParentPath().SetOidValue(parentPath);
-            // Only Boolean opens a new selector here. All other encodings go to the existing
-            // selector.
+            (this.currentElement as QualifiedParameterElement).GetParentPath().SetOidValue(parentPath);
+            // Only Boolean opens new contents here. All other encodings go to the existing
+            // contents.
             if (this.frameState.GetReader().Encoding == EmberElementType.Boolean)
             {
                 if (this.multiSelector != null)
@@ -1004,8 +1004,8 @@ namespace selvanix
             switch (this.frameState.GetReader().Encoding)
             {
                 case EmberElementType.Boolean:
-                    (this.currentElement as RouteResponse).GetContents().SetElementType(tag);
-                    this.multiSelector = (MultiChannelSelector)(this.currentElement as RouteResponse).GetContents();
+                    (this.currentElement as QualifiedParameterElement).GetContents().SetElementType(tag);
+                    this.multiSelector = (ParameterContents)(this.currentElement as QualifiedParameterElement).GetContents();
                     break;
                 default:
                     if (this.multiSelector != null)
@@ -1048,20 +1048,20 @@ namespace selvanix
                     // The channel reader is reset so that values for the new element are not fed
                     // to the previous one. A function is read as a node of its own kind.
                     this.currentChannel = null;
-                    this.currentElement = new RouteRequest { Kind = kind };
+                    this.currentElement = new QualifiedNodeElement { Kind = kind };
                     this.rootCollection.Root.Children.Add(this.currentElement);
                     break;
                 case EmberElementKind.QualifiedMatrix:
                     this.currentNode = null;
                     // A qualified matrix replaces the root's single parameter slot rather than
                     // adding a child, so only the last one in a frame is kept.
-                    this.rootCollection.Root.SetParameter(new RootRequest());
-                    this.currentElement = (this.rootCollection.Root.GetParameter() as RootRequest);
+                    this.rootCollection.Root.SetParameter(new QualifiedMatrixElement());
+                    this.currentElement = (this.rootCollection.Root.GetParameter() as QualifiedMatrixElement);
                     break;
                 case EmberElementKind.QualifiedParameter:
                     this.currentChannel = null;
-                    this.rootCollection.Root.Children.Add(new RouteResponse());
-                    this.currentElement = this.rootCollection.Root.Children.Last() as RouteResponse;
+                    this.rootCollection.Root.Children.Add(new QualifiedParameterElement());
+                    this.currentElement = this.rootCollection.Root.Children.Last() as QualifiedParameterElement;
                     break;
                 // Any other kind (a function's tuple items, an invocation result, ...) is
                 // an element this decoder does not read: its fields go to an empty element rather

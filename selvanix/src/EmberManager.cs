@@ -319,7 +319,7 @@ namespace selvanix
         public void DispatchMessage(EmberEncoder message)
         {
             RootCollection rootCollection = null;
-            RootRequest request = null;
+            QualifiedMatrixElement request = null;
             TypedValue value = null;
             if (message.GetRootElement() != null)
             {
@@ -328,7 +328,7 @@ namespace selvanix
                 {
                     // This is a cast, not an as-cast. A parameter of another runtime type throws
                     // here and the subscriber loop below is skipped.
-                    request = (RootRequest)rootCollection.Root.GetParameter();
+                    request = (QualifiedMatrixElement)rootCollection.Root.GetParameter();
                     if (request.GetSequenceNode() != null && request.GetSequenceNode().Entries != null && request.GetSequenceNode().Entries.Count > 0)
                     {
                         CrosspointsHandler handler = this.CrosspointsChanged;

@@ -244,7 +244,7 @@ namespace selvanix
                 this.SendRequest(root);
                 return;
             }
-            RouteRequest request = new RouteRequest();
+            QualifiedNodeElement request = new QualifiedNodeElement();
             request.Kind = kind;
             request.GetPath().SetValueType(EmberElementType.RelativeOid);
             int[] oid = path;
@@ -268,9 +268,9 @@ namespace selvanix
         public void SendSubscribe(int[] path)
         {
             RootCollection root = new RootCollection();
-            // Same shape as SendGetDirectory, but built on a RouteResponse. It still sends
+            // Same shape as SendGetDirectory, but built on a QualifiedParameterElement. It still sends
             // GetDirectory.
-            RouteResponse response = new RouteResponse();
+            QualifiedParameterElement response = new QualifiedParameterElement();
 
             response.GetPath().SetValueType(EmberElementType.RelativeOid);
             int[] oid = path;
@@ -320,7 +320,7 @@ namespace selvanix
         private void SendInvocation(int[] path, InvocationRequest invocation)
         {
             var root = new RootCollection();
-            RootRequest request = new RootRequest();
+            QualifiedMatrixElement request = new QualifiedMatrixElement();
             request.SetRootNode(invocation);
             request.GetPath().SetOidValue(path);
             root.Root.SetParameter(request);

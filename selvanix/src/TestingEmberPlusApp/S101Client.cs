@@ -72,8 +72,8 @@ namespace TestingEmberPlusApp
             foreach (Element child in collection.Root.Children)
             {
                 GlowElement element;
-                if (child is RouteResponse)
-                    element = new GlowQualifiedParameter { contents = { Value = ToData((child as RouteResponse).GetContents() as MultiChannelSelector) } };
+                if (child is QualifiedParameterElement)
+                    element = new GlowQualifiedParameter { contents = { Value = ToData((child as QualifiedParameterElement).GetContents() as ParameterContents) } };
                 else if (child.Kind == EmberElementKind.QualifiedFunction)
                     element = new GlowQualifiedFunction();
                 else
@@ -87,9 +87,9 @@ namespace TestingEmberPlusApp
         }
 
         /// <summary>
-        /// The parameter's value: Slot3 of its selector.
+        /// The parameter's value: Slot3 of its contents.
         /// </summary>
-        private static object ToData(MultiChannelSelector selector)
+        private static object ToData(ParameterContents selector)
         {
             TypedValue value = selector.Slot3;
             if (value is IntegerValue)

@@ -4,12 +4,12 @@ namespace selvanix
     /// Invocation carrier for matrix connect and disconnect. Its path and parent path are
     /// relative-OID values, so the path can be set before encoding.
     /// </summary>
-    internal sealed class RootRequest : EmberElementContainer
+    internal sealed class QualifiedMatrixElement : EmberElementContainer
     {
         /// <summary>
         /// Instantiate the request
         /// </summary>
-        public RootRequest()
+        public QualifiedMatrixElement()
         {
             base.Kind = EmberElementKind.QualifiedMatrix;
             base.SetParameterNode(new EmberParameterNode(EmberElementType.EndOfContent));

@@ -3,10 +3,10 @@ using System;
 namespace selvanix
 {
     /// <summary>
-    /// Eighteen-slot form of ChannelSelector. The Nth tag tested fills SlotN, in the order the
+    /// Eighteen-slot form of NodeContents. The Nth tag tested fills SlotN, in the order the
     /// encodings are listed below.
     /// </summary>
-    internal sealed class MultiChannelSelector : EmberNode
+    internal sealed class ParameterContents : EmberNode
     {
         public TypedValue Slot1;
         public TypedValue Slot2;
@@ -29,10 +29,10 @@ namespace selvanix
 
 
         /// <summary>
-        /// Instantiate the selector
+        /// Instantiate the contents
         /// </summary>
         /// <param name="elementType"></param>
-        public MultiChannelSelector(EmberElementType elementType)
+        public ParameterContents(EmberElementType elementType)
         {
             this.SetElementType(elementType);
         }
@@ -49,7 +49,7 @@ namespace selvanix
 
             var tag1 = new Header { Context = BerTagClass.ContextSpecific, Encoding = EmberElementType.EndOfContent };
 
-            // Slot1 is the only slot that notifies. RouteResponse relies on that to take its name
+            // Slot1 is the only slot that notifies. QualifiedParameterElement relies on that to take its name
             // from Slot1.
             if (BerCodec.TagsEqual(state.GetReader(), tag1))
             {
@@ -68,7 +68,7 @@ namespace selvanix
 
             var tag3 = new Header { Context = BerTagClass.ContextSpecific, Encoding = EmberElementType.Integer };
 
-            // Here Integer fills Slot3, unlike ChannelSelector, where it fills Slot4.
+            // Here Integer fills Slot3, unlike NodeContents, where it fills Slot4.
             if (BerCodec.TagsEqual(state.GetReader(), tag3))
             {
                 this.DecodeValue(ref Slot3, state.GetMode(), state);

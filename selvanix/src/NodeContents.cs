@@ -6,7 +6,7 @@ namespace selvanix
     /// <summary>
     /// Decodes up to five typed slots, chosen by the context tag's encoding value.
     /// </summary>
-    internal sealed class ChannelSelector : EmberNode
+    internal sealed class NodeContents : EmberNode
     {
         public TypedValue Slot1;
         public TypedValue Slot2;
@@ -15,10 +15,10 @@ namespace selvanix
         public TypedValue Slot5;
 
         /// <summary>
-        /// Instantiate the selector
+        /// Instantiate the contents
         /// </summary>
         /// <param name="elementType"></param>
-        public ChannelSelector(EmberElementType elementType)
+        public NodeContents(EmberElementType elementType)
         {
             this.SetElementType(elementType);
         }
@@ -26,7 +26,7 @@ namespace selvanix
         public override void ProcessMessage(FrameState state)
         {
 
-            // An active selector ignores further input, so slots keep their first decoded values.
+            // Active contents ignore further input, so slots keep their first decoded values.
             if (this.IsActive())
                 return;
 
@@ -51,7 +51,7 @@ namespace selvanix
             var tag3 = new Header { Context = BerTagClass.ContextSpecific, Encoding = EmberElementType.Integer };
 
             // Integer goes to Slot4 and BitString to Slot3. That order differs from
-            // MultiChannelSelector, so consumers must read the slots this class uses.
+            // ParameterContents, so consumers must read the slots this class uses.
             if (BerCodec.TagsEqual(state.GetReader(), tag3))
             {
                 this.DecodeValue(ref Slot4, state.GetMode(), state);
