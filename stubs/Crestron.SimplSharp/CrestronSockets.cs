@@ -46,12 +46,14 @@ namespace Crestron.SimplSharp.CrestronSockets
             Close();
             try
             {
-                socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-                socket.Connect(host, port);
+                Socket current = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+                socket = current;
+                current.Connect(host, port);
                 ClientStatus = SocketStatus.SOCKET_STATUS_CONNECTED;
                 return SocketErrorCodes.SOCKET_OK;
             }
-            catch (SocketException)
+            // A connect whose socket an overlapping connect closed has failed too.
+            catch (Exception e) when (e is SocketException || e is ObjectDisposedException)
             {
                 Close();
                 ClientStatus = SocketStatus.SOCKET_STATUS_CONNECT_FAILED;
