@@ -243,29 +243,26 @@ namespace selvanix
 
             if (request.GetArguments() != null)
             {
-                List<byte> list2 = list;
                 Header argumentsHeader = new Header();
                 argumentsHeader.Context = BerTagClass.ContextSpecific;
                 argumentsHeader.Encoding = EmberElementType.Boolean;
-                list2.AddRange(BerCodec.EncodeRelativeOid(argumentsHeader, request.GetArguments()));
+                list.AddRange(BerCodec.EncodeRelativeOid(argumentsHeader, request.GetArguments()));
             }
 
             if ((int)request.GetCallback() != 0)
             {
-                List<byte> list3 = list;
                 Header callbackHeader = new Header();
                 callbackHeader.Context = BerTagClass.ContextSpecific;
                 callbackHeader.Encoding = EmberElementType.Integer;
-                list3.AddRange(BerCodec.EncodeInteger(callbackHeader, (int)request.GetCallback()));
+                list.AddRange(BerCodec.EncodeInteger(callbackHeader, (int)request.GetCallback()));
             }
 
             if ((int)request.GetErrorHandler() != 0)
             {
-                List<byte> list4 = list;
                 Header errorHeader = new Header();
                 errorHeader.Context = BerTagClass.ContextSpecific;
                 errorHeader.Encoding = EmberElementType.BitString;
-                list4.AddRange(BerCodec.EncodeInteger(errorHeader, (int)request.GetErrorHandler()));
+                list.AddRange(BerCodec.EncodeInteger(errorHeader, (int)request.GetErrorHandler()));
             }
 
             list.AddRange(BerCodec.GetEndMarker());
@@ -817,7 +814,7 @@ namespace selvanix
             int num;
             Header key = new Header();
             key.Context = 0;
-            key.Encoding = EmberElementType.Utf8String;
+            key.Encoding = EmberElementType.UTF8String;
             byte[] bytes = Encoding.UTF8.GetBytes(text);
             num = bytes.Length;
             list.AddRange(BerCodec.EncodeTagWithLength(header, num + BerCodec.GetHeaderLength(key, num)));

@@ -296,9 +296,7 @@ namespace selvanix
 
         public bool IsConfigured()
         {
-            EmberManager manager = this;
-
-            return manager.configured;
+            return this.configured;
         }
 
         private void SetConfigured(bool value)

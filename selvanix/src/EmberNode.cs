@@ -63,7 +63,7 @@ namespace selvanix
                 case EmberElementType.Integer:
                     value = new IntegerValue(BerCodec.ReadBigEndianInt(state.GetBuffer()));
                     break;
-                case EmberElementType.Utf8String:
+                case EmberElementType.UTF8String:
                     value = new StringValue(System.Text.Encoding.UTF8.GetString(state.GetBuffer(), 0, state.GetBuffer().Length));
                     break;
                 case EmberElementType.RelativeOid:

@@ -19,7 +19,6 @@ namespace selvanix
         Enumerated = 10,
         EmbeddedPdv = 11,
         UTF8String = 12,
-        Utf8String = 12,
         RelativeOid = 13,
         Time = 14,
         Reserved = 15,

@@ -147,7 +147,7 @@ namespace selvanix
                 return;
             }
 
-            var tag13 = new Header { Context = BerTagClass.ContextSpecific, Encoding = EmberElementType.Utf8String };
+            var tag13 = new Header { Context = BerTagClass.ContextSpecific, Encoding = EmberElementType.UTF8String };
 
             if (BerCodec.TagsEqual(state.GetReader(), tag13))
             {

@@ -293,8 +293,7 @@ namespace selvanix
             // source is sent per call.
             var sources = new int[1];
             sources[0] = source;
-            int[] targets = sources;
-            var invocation = new InvocationRequest(target, targets, CommandKind.Connect, FlagKind.None);
+            var invocation = new InvocationRequest(target, sources, CommandKind.Connect, FlagKind.None);
             this.SendInvocation(path, invocation);
         }
 
@@ -308,8 +307,7 @@ namespace selvanix
         {
             var sources = new int[1];
             sources[0] = source;
-            int[] targets = sources;
-            var invocation = new InvocationRequest(target, targets, CommandKind.Disconnect, FlagKind.None);
+            var invocation = new InvocationRequest(target, sources, CommandKind.Disconnect, FlagKind.None);
             this.SendInvocation(path, invocation);
         }
 
