@@ -1067,7 +1067,7 @@ namespace selvanix
                 // an element this decoder does not read: its fields go to an empty element rather
                 // than the last one.
                 default:
-                    this.currentElement = new DefaultEmberBase();
+                    this.currentElement = new UnreadElement();
                     break;
             }
         }

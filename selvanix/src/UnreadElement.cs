@@ -4,9 +4,10 @@ namespace selvanix
 {
     /// <summary>
     /// A node-kind element with no contents of its own; the constructor only fixes the kind.
+    /// The decoder gives it the fields of an element that it does not read.
     /// </summary>
-    internal sealed class DefaultEmberBase : Element
+    internal sealed class UnreadElement : Element
     {
-        public DefaultEmberBase() => Kind = EmberElementKind.Node;
+        public UnreadElement() => Kind = EmberElementKind.Node;
     }
 }
