@@ -100,7 +100,7 @@ namespace selvanix
             }
             // 192 (0xC0) keeps only the two BER class bits of the tag class.
             byte identifier = (byte)((int)tagClass & 192);
-            // 4294934527 is 0xFFFF7FFF; it clears the 0x8000 constructed-type flag so the bare tag
+            // 4294934527 is 0xFFFF7FFF; it clears the 0x8000 application flag so the bare tag
             // number is tested against 31.
             uint j = (uint)((int)header.Encoding) & 4294934527U;
 
